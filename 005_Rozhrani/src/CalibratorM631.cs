@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Komunikace;
 using System.Windows.Forms;
-using Functions;
+using FceC;
 
 
 namespace Rozhrani

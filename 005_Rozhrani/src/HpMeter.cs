@@ -3,7 +3,7 @@ using System.IO.Ports;
 using System.Threading;
 using Komunikace;
 using System.Timers;
-using Functions;
+using FceC;
 
 namespace Rozhrani
 {
@@ -14,7 +14,7 @@ namespace Rozhrani
     public class HpMeter : IMereni
     {
         #region vnitrni promenne
-        private Functions.FunctionHelper Rf = new Functions.FunctionHelper();
+        private Rozhrfce Rf = new Rozhrfce();
         private System.Timers.Timer Clock;
         
         private int lIU = 0;

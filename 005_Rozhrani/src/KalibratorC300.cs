@@ -3,7 +3,7 @@ using System.IO.Ports;
 using Komunikace;
 using System.Threading;
 using System.Windows.Forms;
-using Functions;
+using FceC;
 
 namespace Rozhrani
 {
@@ -32,7 +32,7 @@ namespace Rozhrani
         private int? napetiRange = null;                    // Rozsah napeti kalibratoru (napetiRange = 1 až 4)
         private double proudC = 0;
         private int? proudRange = null;
-        private FunctionHelper Rf = new FunctionHelper();
+        private Rozhrfce Rf = new Rozhrfce();
         public bool PortOK;
         public double UsKonst = 1.0;                        // konstanta pro korekci feritů v C300
         private double maxU = 500;                          // maximální napětí na kalibratoru
@@ -767,7 +767,7 @@ namespace Rozhrani
         private Port RPort = new Port();
         private Kalibrator_uC kalib;
         private int dTime = 500;					//Kolik má ustálit hodnota pøi mìøení na vstupu jakmiky 
-        private FunctionHelper Rf = new FunctionHelper();
+        private Rozhrfce Rf = new Rozhrfce();
         /// <summary>
         /// Konstruktor
         /// </summary>
@@ -823,12 +823,12 @@ namespace Rozhrani
                 if (val < KalMin)
                     val = KalMin;
                 if (val < 0)
-                    RPort.Odpoved(ReleGetCmd("R" + kalib.lastVOut.typ[0] + "R"));
+                    RPort.Odpoved(ReleGetCmd("R" + kalib.lastVOut.Kind[0] + "R"));
                 else
-                    RPort.Odpoved(ReleGetCmd(kalib.lastVOut.typ[0] + "N"));
+                    RPort.Odpoved(ReleGetCmd(kalib.lastVOut.Kind[0] + "N"));
                 // Only non-mV outputs are written as magnitudes because the relay has already
                 // handled the polarity.
-                if (!kalib.lastVOut.typ.Contains("mV"))
+                if (!kalib.lastVOut.Kind.Contains("mV"))
                 {
 
 

@@ -432,18 +432,20 @@ namespace Rozhrani
 			// interpolation.
 			if (table[table.Length - 1].y > table[0].y)
 			{
-				ind = 0;
+				ind = 1;
 				max = table[table.Length - 1].y;
 				min = table[0].y;
 
 				for (int i = 0; i < 33; i++)
 				{
 					result[i] = i * (max - min) / 32 + min;
-					while (table[ind].y < result[i])
+					// Interpolates between ind-1 and ind; the repeated last point is never used
+					// as a step, which would divide by zero.
+					while (table[ind].y < result[i] && ind < table.Length - 2)
 					{
 						ind++;
 					}
-					result[i] = (table[ind].y - result[i]) / (table[ind].y - table[ind + 1].y) + table[0].x + ind;
+					result[i] = (table[ind - 1].y - result[i]) / (table[ind - 1].y - table[ind].y) + table[0].x + ind - 1;
 					radek[i] = Convert.ToString((int)(result[i] * Math.Pow(10, DesMst)), 16);
 					radek[i] = radek[i].ToUpper().PadLeft(4, '0');
 				}

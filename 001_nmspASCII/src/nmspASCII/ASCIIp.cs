@@ -5,7 +5,7 @@ using System.Text;
 using Komunikace;
 using System.IO.Ports;
 using System.Threading;
-using fce;
+using FceC;
 
 namespace nmspASCII
 {

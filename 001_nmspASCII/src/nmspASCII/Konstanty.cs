@@ -1,5 +1,5 @@
 using System;
-using nmspComunication;
+using Komunikace;
 using System.Windows.Forms;
 
 

@@ -1,6 +1,6 @@
 using System;
 using System.Text;
-using nmspComunication;
+using Komunikace;
 
 namespace nmspASCII
 {/// <summary>

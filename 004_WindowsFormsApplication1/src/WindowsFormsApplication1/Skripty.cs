@@ -347,17 +347,17 @@ namespace WindowsFormsApplication1
                                 VystupNastaveni vyst = new VystupNastaveni();
                                 vyst.konstaOut = Convert.ToInt32(rd1.GetAttribute("k"));
                                 // data is a hexadecimal word of up to 32 bits split into four
-                                // bytes, high first. For data "12345678", hh=0x12, h=0x34, l=0x56,
-                                // ll=0x78; bits above 32 are dropped.
+                                // bytes, high first. For data "12345678", CodeHigh=0x12, CodeMid=0x34,
+                                // CodeLow=0x56, CodeLowest=0x78; bits above 32 are dropped.
                                 long datalong = Convert.ToInt64(rd1.GetAttribute("data"), 16);
-                                vyst.hh = (byte)((datalong >> 24) & 0xFF);
-                                vyst.h = (byte)((datalong >> 16) & 0xFF);
-                                vyst.l = (byte)((datalong >> 8) & 0xFF);
-                                vyst.ll = (byte)(datalong & 0xFF);
+                                vyst.CodeHigh = (byte)((datalong >> 24) & 0xFF);
+                                vyst.CodeMid = (byte)((datalong >> 16) & 0xFF);
+                                vyst.CodeLow = (byte)((datalong >> 8) & 0xFF);
+                                vyst.CodeLowest = (byte)(datalong & 0xFF);
                                 
-                                vyst.typ = rd1.GetAttribute("type");
+                                vyst.Kind = rd1.GetAttribute("type");
                                 vyst.nazev = rd1.GetAttribute("nazev");
-                                vyst.jednotky = rd1.GetAttribute("jednotky");
+                                vyst.Units = rd1.GetAttribute("jednotky");
 
                                 // LimVal1 and LimVal2 are parsed with the current culture, so the
                                 // decimal separator in the file must match the system setting. A
@@ -1022,14 +1022,14 @@ namespace WindowsFormsApplication1
                                 VystupNastaveni vyst = new VystupNastaveni();
                                 vyst.konstaOut = Convert.ToInt32(rd1.GetAttribute("k"));
                                 long datalong = Convert.ToInt64(rd1.GetAttribute("data"), 16);
-                                vyst.hh = (byte)((datalong >> 24) & 0xFF);
-                                vyst.h = (byte)((datalong >> 16) & 0xFF);
-                                vyst.l = (byte)((datalong >> 8) & 0xFF);
-                                vyst.ll = (byte)(datalong & 0xFF);
+                                vyst.CodeHigh = (byte)((datalong >> 24) & 0xFF);
+                                vyst.CodeMid = (byte)((datalong >> 16) & 0xFF);
+                                vyst.CodeLow = (byte)((datalong >> 8) & 0xFF);
+                                vyst.CodeLowest = (byte)(datalong & 0xFF);
 
-                                vyst.typ = rd1.GetAttribute("type");
+                                vyst.Kind = rd1.GetAttribute("type");
                                 vyst.nazev = rd1.GetAttribute("nazev");
-                                vyst.jednotky = rd1.GetAttribute("jednotky");
+                                vyst.Units = rd1.GetAttribute("jednotky");
                                 
                                 vyst.LimVal1 = Convert.ToDouble(rd1.GetAttribute("LimVal1"));
                                 vyst.LimVal2 = Convert.ToDouble(rd1.GetAttribute("LimVal2"));
