@@ -52,16 +52,12 @@ namespace Testy
             get { lock (log) return log.ToString(); }
         }
 
-        /// <summary>Waits until the log holds text.</summary>
-        public bool CekejNaLog(string text, int ms = 3000)
+        /// <summary>Waits until the log holds text; fails the test with the log if it does not.</summary>
+        public void CekejNaLog(string text, int ms = 3000)
         {
-            for (int i = 0; i < ms / 20; i++)
-            {
-                if (Log.Contains(text))
-                    return true;
+            for (int i = 0; i < ms / 20 && !Log.Contains(text); i++)
                 Thread.Sleep(20);
-            }
-            return Log.Contains(text);
+            Xunit.Assert.True(Log.Contains(text), "v logu chybí '" + text + "':\n" + Log);
         }
 
         public void Dispose()

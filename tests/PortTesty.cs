@@ -154,11 +154,11 @@ namespace Testy
                 Assert.Equal("A00", p.Odpoved("A00"));
 
                 r.Send("5C");
-                Assert.True(l.CekejNaLog(">> A5C"));
+                l.CekejNaLog(">> A5C");
                 r.SendCombination("URVN");
-                Assert.True(l.CekejNaLog(">> AE0"));
+                l.CekejNaLog(">> AE0");
                 r.SendCombination("nic");
-                Assert.True(l.CekejNaLog("<< A41  >> (nic)"));
+                l.CekejNaLog("<< A41  >> (nic)");
                 Assert.Equal("A3C", p.Odpoved("A3C"));
 
                 r.ClosePort();
@@ -212,7 +212,7 @@ namespace Testy
                 Assert.Equal(9600, p._port.BaudRate);
                 Assert.Equal(Parity.Even, p._port.Parity);
                 s.Send("K3");
-                Assert.True(l.CekejNaLog("kanal K3"));
+                l.CekejNaLog("kanal K3");
                 p.konec();
             }
             RtdSwitchController zadny = new RtdSwitchController();

@@ -80,6 +80,9 @@ namespace Zarizeni
             {
                 { "rele", a => new Rele() },
                 { "rtd", a => new RtdPrepinac() },
+                { "c300", a => new C300() },
+                { "c101", a => new C101() },
+                { "m631", a => new M631() },
             };
             if (args.Length < 1 || !zarizeni.ContainsKey(args[0]))
             {
