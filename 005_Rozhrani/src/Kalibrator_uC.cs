@@ -713,7 +713,7 @@ namespace Rozhrani
                     outputn = "KTY81-2";
                     val = LinStr.Kty811(val, 1010);
                 }
-                if (ss.Contains("KTY81-2"))
+                if (ss.Contains("KTY81-2") && !ss.Contains("KTY81-221") && !ss.Contains("KTY81-222"))
                 {
                     outputn = "KTY81-2";
                     val = LinStr.Kty812(val, 2000);
@@ -723,7 +723,7 @@ namespace Rozhrani
                     outputn = "KTY81-222";
                     val = LinStr.Kty812(val, 2020);
                 }
-                if (ss.Contains("KTY81-222"))
+                if (ss.Contains("KTY81-221"))
                 {
                     outputn = "KTY81-221";
                     val = LinStr.Kty812(val, 1980);

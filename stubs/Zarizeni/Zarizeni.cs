@@ -74,6 +74,11 @@ namespace Zarizeni
             return (s & 255).ToString("X2");
         }
 
+        protected static double Cislo(string s)
+        {
+            return double.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
         public static int Main(string[] args)
         {
             Dictionary<string, Func<string[], Zarizeni>> zarizeni = new Dictionary<string, Func<string[], Zarizeni>>
@@ -83,6 +88,8 @@ namespace Zarizeni
                 { "c300", a => new C300() },
                 { "c101", a => new C101() },
                 { "m631", a => new M631() },
+                { "kalibrator", a => new KalibratorUc(a.Length > 1 ? int.Parse(a[1]) : 12345) },
+                { "hp", a => new Multimetr(a.Length > 1 ? Cislo(a[1]) : 0, a.Length > 2 ? Cislo(a[2]) : 0) },
             };
             if (args.Length < 1 || !zarizeni.ContainsKey(args[0]))
             {
