@@ -5,7 +5,10 @@
  * reported as set. Every other call goes to the real ioctl.
  * A pty also always holds 8 data bits without parity, and glibc's tcsetattr refuses any other
  * character size or parity on it ("Invalid argument" for 7E2): on a pty tcsetattr sets the rest
- * and keeps them, and tcgetattr reports the character size and parity last asked for. */
+ * and keeps them, and tcgetattr reports the character size and parity last asked for.
+ * A speed outside the standard list goes through the serial driver's settings (TIOCGSERIAL,
+ * TIOCSSERIAL), which a pty lacks: on a pty they are kept here, as for a UART whose base rate
+ * is 115200. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <stdarg.h>
@@ -13,8 +16,11 @@
 #include <sys/stat.h>
 #include <sys/sysmacros.h>
 #include <termios.h>
+#include <string.h>
+#include <linux/serial.h>
 
 static int linky = TIOCM_DTR | TIOCM_RTS;
+static struct serial_struct seriovy = { .baud_base = 115200 };
 
 static int je_pty(int fd)
 {
@@ -42,6 +48,13 @@ int ioctl(int fd, unsigned long req, ...)
             linky |= *v;
         else
             linky &= ~*v;
+        return 0;
+    }
+    if ((req == TIOCGSERIAL || req == TIOCSSERIAL) && je_pty(fd)) {
+        if (req == TIOCGSERIAL)
+            memcpy(arg, &seriovy, sizeof seriovy);
+        else
+            memcpy(&seriovy, arg, sizeof seriovy);
         return 0;
     }
     return skutecny(fd, req, arg);

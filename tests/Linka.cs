@@ -36,7 +36,9 @@ namespace Testy
         public static Linka Zarizeni(params string[] argumenty)
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Zarizeni.exe");
-            return new Linka("EXEC:'mono " + exe + " " + string.Join(" ", argumenty) + "'", null);
+            Linka l = new Linka("EXEC:'mono " + exe + " " + string.Join(" ", argumenty) + "'", null);
+            l.CekejNaLog("pripraven", 10000);
+            return l;
         }
 
         /// <summary>Two linked ptys, Cesta and Cesta2.</summary>

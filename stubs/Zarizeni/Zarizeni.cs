@@ -89,6 +89,7 @@ namespace Zarizeni
                 { "c101", a => new C101() },
                 { "m631", a => new M631() },
                 { "kalibrator", a => new KalibratorUc(a.Length > 1 ? int.Parse(a[1]) : 12345) },
+                { "prevodnik", a => new Prevodnik() },
                 { "hp", a => new Multimetr(a.Length > 1 ? Cislo(a[1]) : 0, a.Length > 2 ? Cislo(a[2]) : 0) },
             };
             if (args.Length < 1 || !zarizeni.ContainsKey(args[0]))
@@ -98,7 +99,9 @@ namespace Zarizeni
             }
             try
             {
-                zarizeni[args[0]](args).Obsluhuj();
+                Zarizeni z = zarizeni[args[0]](args);
+                Console.Error.WriteLine("pripraven");
+                z.Obsluhuj();
             }
             catch (EndOfStreamException)
             {

@@ -1061,7 +1061,7 @@ namespace nmspASCII
         public   short WrEE_ACM(uint start, int data)
        {
           ushort[] vals;
-          byte[] ss=new byte[8];
+          byte[] ss=new byte[10];
           ss[0] = address;
           ss[1] = 0x66;
           ss[2] = (byte)(start>>8);
@@ -1374,7 +1374,7 @@ namespace nmspASCII
         
         public void SendReset()
         {
-            if (pMB_A) SendMB_ASC("080001FF00");
+            if (pMB_A) SendMB_ASC("TRA1");
             if (!pMB)
             {
                 SendCommand("TRA1");
@@ -1520,12 +1520,14 @@ namespace nmspASCII
             byte[] lrc = new byte[2];
             int lnr = 8;
             // The frame length is set by the request, not by the input length: 8 bytes by default,
-            // 6 when byte 2 is 0x4B, 4 for function 17. A shorter input is padded with zeros, so
-            // {addr, 0x67, 0xEC, 0x21} goes out as those four bytes, two zeros and the CRC. The
-            // last two bytes always receive the CRC.
+            // 6 when byte 2 is 0x4B, 4 for function 17, the whole input when it is longer than 8
+            // (WrEE_ACM's data). A shorter input is padded with zeros, so {addr, 0x67, 0xEC, 0x21}
+            // goes out as those four bytes, two zeros and the CRC. The last two bytes always
+            // receive the CRC.
             if (Rqstm.Length > 2) if (Rqstm[2] == 0x4b) lnr = 6;
             if (Rqstm[1] == 17) lnr = 4;
             if (Rqstm[1] == 5) lnr = 8;
+            if (Rqstm.Length > 8) lnr = Rqstm.Length;
             byte[]request = new byte[lnr];
             if (Rqstm.Length < 8) lnr = Rqstm.Length;
             for(int i=0;i<lnr;i++)
