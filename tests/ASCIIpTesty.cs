@@ -229,7 +229,7 @@ namespace Testy
                 a.WrEE(0x36, 0x0105);
                 l.CekejNaLog("<< :010610360105AD");
                 Assert.Equal(0x0105, a.RdEE(0x36));
-                Assert.Equal(":0103020101F8\r\n", a.SendMsg("TMA0033"));
+                Assert.Equal(":0103020601F3\r\n", a.SendMsg("TMA0033"));
                 Assert.StartsWith(":01030200", a.SendMB_ASC("TDA1"));
                 a.NdReset = true;
                 a.SendReset();

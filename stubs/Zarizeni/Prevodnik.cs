@@ -26,15 +26,16 @@ namespace Zarizeni
             reg[0x1029] = 0x8000;           // dvě desetinná místa
             reg[0x1032] = 0x0801;           // rychlost a formát, Modbus adresa 1
             reg[0x1040] = 0x0055;           // značka nastavené rychlosti
-            reg[0x1033] = 0x0101;           // stavové slovo
+            reg[0x1033] = 0x0601;           // stavové slovo, typ 06 (SIX ISOL DC)
+            reg[0x1025] = 0x0885;           // verze firmwaru 5.1.1
             reg[1] = 0; reg[2] = 1234;      // čtení 1: 12,34
             reg[3] = 0x0001; reg[4] = 0x86A0; // čtení 2: 1000,00
             reg[7] = 0x0123; reg[8] = 0x0456; // surové vstupy ACM
         }
 
-        private static bool Chranena(int r)
+        private bool Chranena(int r)
         {
-            return r >= 0x1070 || r == 0x1034 || r == 0x1035;
+            return (r >= 0x1070 && r < reg.Length) || r == 0x1034 || r == 0x1035;
         }
 
         private int Cteni(int n)
@@ -78,7 +79,7 @@ namespace Zarizeni
         }
 
         /// <summary>Odpověď na textový příkaz bez CR a kontrolního součtu.</summary>
-        protected virtual string Text(string t)
+        private string Text(string t)
         {
             string a = adresa.ToString(), odmitnuto = a + "nR1";
             if (t.Length >= 4 && t[1] == 'A' && t[3] == '\u00EE')
@@ -86,8 +87,9 @@ namespace Zarizeni
                 odemceno = true;
                 return a + "OK";
             }
-            if (t == "ID")
-                return a + reg[0x1033].ToString("X4");
+            string pic = Pic(t);
+            if (pic != null)
+                return pic;
             if (t.Length < 4 || t[0] != 'T' || t[2] != adresa)
                 return a + "?";
             string p = t.Substring(3);
@@ -161,6 +163,76 @@ namespace Zarizeni
                 default:
                     return a + "?";
             }
+        }
+
+        // ---------------- příkazy PIC ----------------
+
+        private readonly HashSet<int> zapsanePic = new HashSet<int>();
+        private readonly Dictionary<string, string> adeText = new Dictionary<string, string>();
+
+        /// <summary>
+        /// Příkazy firmwaru PIC: R1/R2 čtou a W1/W2 zapisují registr PIC (8 a 16 bitů), r/w čtou a
+        /// zapisují registr ADE (číslo, adresa, hodnota), M1 kopíruje buffer PIC (od 0x20) do
+        /// EEPROM, M2 zapisuje a N1/N2 čtou EEPROM, mz uloží zapsané registry PIC (0x900..0x9FF)
+        /// do EEPROM, QS reset, ID typ, VR verze, ad čte registr PIC. Jinak null.
+        /// </summary>
+        private string Pic(string t)
+        {
+            if (t.Length < 2)
+                return null;
+            string p = t.Substring(2);
+            switch (t.Substring(0, 2))
+            {
+                case "R1":
+                    return (reg[Hex(p) & 0xFFF] & 0xFF).ToString("X2");
+                case "R2":
+                case "ad":
+                case "AD":
+                    return reg[Hex(p) & 0xFFF].ToString("X4");
+                case "W1":
+                case "W2":
+                {
+                    int sirka = t[1] == '1' ? 2 : 4, r = Hex(p.Substring(0, p.Length - sirka)) & 0xFFF;
+                    reg[r] = (ushort)Hex(p.Substring(p.Length - sirka));
+                    zapsanePic.Add(r);
+                    return "OK";
+                }
+                case "M1":
+                    for (int i = 0; i < Hex(p.Substring(2, 2)); i++)
+                        reg[0x1000 + Hex(p.Substring(0, 2)) + i] = reg[0x20 + i];
+                    return "OK";
+                case "M2":
+                    reg[0x1000 + Hex(p.Substring(0, 4))] = (ushort)Hex(p.Substring(4));
+                    return "OK";
+                case "N1":
+                    return (reg[0x1000 + Hex(p)] & 0xFF).ToString("X2");
+                case "N2":
+                    return reg[0x1000 + Hex(p)].ToString("X4");
+                case "mz":
+                    foreach (int r in zapsanePic.Where(r => r >= 0x900 && r < 0xA00))
+                        reg[0x1000 + r - 0x900] = reg[r];
+                    return "OK";
+                case "QS":
+                    Reset();
+                    return "OK";
+                case "ID":
+                    return (reg[0x1033] >> 8).ToString("X2") + "OK";
+                case "VR":
+                    int v = reg[0x1025];
+                    return (v & 0x3F) + "." + ((v & 0x7FF) >> 7) + "." + (v >> 11);
+            }
+            if (t[0] == 'r' && t.Length == 6)
+            {
+                string v;
+                return adeText.TryGetValue(t.Substring(1), out v) ? v : "0000";
+            }
+            if (t[0] == 'w' && t.Length > 6)
+            {
+                adeText[t.Substring(1, 5)] = p = t.Substring(6);
+                ade[(t[1] & 0xF) << 16 | Hex(t.Substring(2, 4))] = (ushort)Hex(p);
+                return "OK";
+            }
+            return null;
         }
 
         /// <summary>Textový řádek začínající prvním znakem; TWA2 nese tři bajty čísla.</summary>
@@ -261,7 +333,7 @@ namespace Zarizeni
         }
 
         /// <summary>Odpověď na rámec Modbus bez CRC, nebo null, když se neodpovídá.</summary>
-        protected virtual byte[] Modbus(byte[] q)
+        private byte[] Modbus(byte[] q)
         {
             if (q[0] != mbAdresa && q[0] != 0)
                 return null;
@@ -298,6 +370,9 @@ namespace Zarizeni
                     case 8:
                         Reset();
                         odpoved = q.Take(6).ToArray();
+                        break;
+                    case 0x11:
+                        odpoved = new byte[] { q[0], 0x11, 2, (byte)(reg[0x1033] >> 8), 0xFF };
                         break;
                     case 0x43:
                         reg[0x10] = (ushort)start;
@@ -340,9 +415,9 @@ namespace Zarizeni
         }
 
         /// <summary>Registr ADE (převodník měření) číslo cip na adrese adr.</summary>
-        protected readonly Dictionary<int, ushort> ade = new Dictionary<int, ushort>();
+        private readonly Dictionary<int, ushort> ade = new Dictionary<int, ushort>();
 
-        protected ushort Ade(int cip, int adr)
+        private ushort Ade(int cip, int adr)
         {
             ushort v;
             return ade.TryGetValue(cip << 16 | adr, out v) ? v : (ushort)0;
@@ -372,16 +447,23 @@ namespace Zarizeni
             }
             byte[] odpoved = Modbus(q);
             if (odpoved != null)
-            {
                 odpoved = odpoved.Concat(Crc(odpoved, odpoved.Length)).ToArray();
-                Odesli(q, odpoved);
-            }
+            Odesli(q, odpoved ?? new byte[0]);
             Log(prijato, odpoved == null ? null : BitConverter.ToString(odpoved));
         }
 
-        /// <summary>Pošle odpověď na rámec Modbus RTU.</summary>
-        protected virtual void Odesli(byte[] dotaz, byte[] odpoved)
+        private readonly bool ozvena;
+
+        /// <summary>S ozvěnou vrací linka (dvoudrátová) každý rámec Modbus RTU před odpovědí.</summary>
+        public Prevodnik(bool ozvena) : this()
         {
+            this.ozvena = ozvena;
+        }
+
+        private void Odesli(byte[] dotaz, byte[] odpoved)
+        {
+            if (ozvena)
+                Posli(dotaz);
             Posli(odpoved);
         }
 

@@ -89,7 +89,7 @@ namespace Zarizeni
                 { "c101", a => new C101() },
                 { "m631", a => new M631() },
                 { "kalibrator", a => new KalibratorUc(a.Length > 1 ? int.Parse(a[1]) : 12345) },
-                { "prevodnik", a => new Prevodnik() },
+                { "prevodnik", a => new Prevodnik(a.Length > 1 && a[1] == "ozvena") },
                 { "hp", a => new Multimetr(a.Length > 1 ? Cislo(a[1]) : 0, a.Length > 2 ? Cislo(a[2]) : 0) },
             };
             if (args.Length < 1 || !zarizeni.ContainsKey(args[0]))
