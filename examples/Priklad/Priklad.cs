@@ -16,6 +16,7 @@ namespace Priklad
                 Console.Error.WriteLine("mono Priklad.exe LINKA_KALIBRATORU LINKA_PREVODNIKU");
                 return 2;
             }
+            Console.OutputEncoding = new System.Text.UTF8Encoding(false);
 
             Kalibrator_uC kalibrator = new Kalibrator_uC(args[0]);
             kalibrator.GetSerialNum();
