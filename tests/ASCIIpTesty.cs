@@ -59,6 +59,11 @@ namespace Testy
                 Assert.Equal("pristup na danou adr. nebyl povolen, Pristroj odblokovan, zkus znovu", a.RdEEs(0x80));
                 l.CekejNaLog("<< TmA0080  >> AnR1");
                 Assert.Equal("0000", a.RdEEs(0x80));
+                a.SendReset();
+                Assert.StartsWith("pristup", a.RdEEs(0x80));
+                a.SendReset();
+                a.ResetOdblok(0);
+                Assert.Equal("0000", a.RdEEs(0x80));
 
                 a.WrEE(0x36, 0x12AB);
                 a.WrLow8(0x36, 0x34);
