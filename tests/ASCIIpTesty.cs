@@ -206,9 +206,8 @@ namespace Testy
                 Assert.Throws<Exception>(() => a.SendSpc(new byte[] { 1, 0x70, 0, 0, 0, 0 }, out v));
             }
             using (Linka l = Linka.Par())
-            using (SerialPort zarizeni = new SerialPort(l.Cesta2, 19200))
+            using (SerialPort zarizeni = l.DruhyKonec())
             {
-                zarizeni.Open();
                 nmspASCII.ASCIIp a = Rtu(l);
                 zarizeni.Write(new byte[] { 1, 3, 2, 0x12, 0x34, 0xAA, 0xBB }, 0, 7);
                 Thread.Sleep(100);

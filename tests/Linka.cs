@@ -48,6 +48,15 @@ namespace Testy
             return new Linka("pty,raw,echo=0,link=" + druha, druha);
         }
 
+        /// <summary>The far end of a pair (Cesta2), opened for the test to read and write.</summary>
+        public System.IO.Ports.SerialPort DruhyKonec()
+        {
+            System.IO.Ports.SerialPort s = new System.IO.Ports.SerialPort(Cesta2, 19200);
+            s.ReadTimeout = 2000;
+            s.Open();
+            return s;
+        }
+
         /// <summary>What the stand-in logged so far.</summary>
         public string Log
         {

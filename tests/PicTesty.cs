@@ -247,9 +247,8 @@ namespace Testy
                 Assert.False(m.Odesli(new byte[] { 1 }));
             }
             using (Linka l = Linka.Par())
-            using (System.IO.Ports.SerialPort zarizeni = new System.IO.Ports.SerialPort(l.Cesta2, 19200))
+            using (System.IO.Ports.SerialPort zarizeni = l.DruhyKonec())
             {
-                zarizeni.Open();
                 MPort m = new MPort();
                 m.NastavPort(l.Cesta);
                 zarizeni.Write(new byte[] { 1, 3, 2, 0x12, 0x34, 0xAA, 0xBB }, 0, 7);

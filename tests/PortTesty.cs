@@ -9,15 +9,6 @@ namespace Testy
 {
     public class PortTesty
     {
-        /// <summary>The far end of a pty pair, read and written by the test.</summary>
-        private static SerialPort DruhyKonec(Linka l)
-        {
-            SerialPort s = new SerialPort(l.Cesta2, 19200);
-            s.ReadTimeout = 2000;
-            s.Open();
-            return s;
-        }
-
         private static string Precti(SerialPort s, int pocet)
         {
             char[] b = new char[pocet];
@@ -31,7 +22,7 @@ namespace Testy
         public void Port_OdesliPrijmiSoucetACR()
         {
             using (Linka l = Linka.Par())
-            using (SerialPort druhy = DruhyKonec(l))
+            using (SerialPort druhy = l.DruhyKonec())
             {
                 Port p = new Port();
                 p.PortName = l.Cesta;
@@ -69,7 +60,7 @@ namespace Testy
         public void Port_SpatnySoucetUkazeChybuAOdpovedVrati()
         {
             using (Linka l = Linka.Par())
-            using (SerialPort druhy = DruhyKonec(l))
+            using (SerialPort druhy = l.DruhyKonec())
             {
                 Port p = new Port(l.Cesta);
                 p.KontrolniSoucet = true;
@@ -90,7 +81,7 @@ namespace Testy
         public void Port_ClearBuffZahodiStarouOdpoved()
         {
             using (Linka l = Linka.Par())
-            using (SerialPort druhy = DruhyKonec(l))
+            using (SerialPort druhy = l.DruhyKonec())
             {
                 Port p = new Port(l.Cesta);
                 druhy.Write("stara\r");
