@@ -239,6 +239,9 @@ namespace Testy
                 a.SendReset();
                 Assert.False(a.NdReset);
                 l.CekejNaLog("<< :01080001FF00F7");
+                a.ZmenaAdresyMB(5);
+                Assert.Equal(5, a.address);
+                Assert.Equal(0x0805, a.RdEE(0x32));
             }
         }
 

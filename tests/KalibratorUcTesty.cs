@@ -174,6 +174,7 @@ namespace Testy
                 Linearization lin = new Linearization();
                 Assert.Equal(lin.ValNiOhm(50, true, 1000), k.RetKalVal(50, "5kNi1000"));
                 Assert.Equal(lin.ValNiOhm(50, false, 100), k.RetKalVal(50, "6kNi100"));
+                Assert.Equal(k.RetKalVal(50, "6kNi1000"), k.RetKalVal(50, "Ni1000/TKR 6180"));
                 Assert.Equal(lin.PhVoltage(4), k.RetKalVal(4, "pH"));
                 Assert.Equal(4, k.RetKalVal(4, "U [V]"));
 
@@ -260,6 +261,8 @@ namespace Testy
                 f.SetVoltageOutput(-5);
                 Assert.Equal(5, k.GetOut(0x02));
                 lr.CekejNaLog(">> AE8");
+                f.SetVoltageOutput(6.25);
+                lr.CekejNaLog(">> AE8BE<0D>" + Environment.NewLine + "<< A60");
                 f.SetCurrentOutput(-10);
                 Assert.Equal("I [mA]", k.lastVOut.Kind);
                 Assert.Equal(10, k.GetOut(0x02));

@@ -171,7 +171,7 @@ namespace Testy
                 l.CekejNaLog("<< Z1N1.500S  >> (nic) Z1,N1.500,F0,S");
                 k.NastavU(1.5, "U [V]");
                 k.NastavU(150, "U [mV]");
-                l.CekejNaLog("<< Z0N0.150S");
+                l.CekejNaLog("<< Z0N150.000S");
                 Assert.Equal("mV", k.GetJednotky());
                 Assert.Throws<Exception>(() => k.Napeti = 25);
                 k.HiVolt = true;
@@ -277,6 +277,8 @@ namespace Testy
                 l.CekejNaLog("<< OUTP ON  >> OK<0D> ZRES 1000;OUTP ON;SHOR OFF;REM 1;PLAT 30");
                 m.Nastav(25, "5kNi100");
                 l.CekejNaLog("ZRES 1000;OUTP ON;SHOR OFF;REM 1;RES " + new Linearization().ValNiOhm(25, true, 100).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                m.Nastav(25, "Ni1000/TKR 6180");
+                l.CekejNaLog("REM 1;RES " + new Linearization().ValNiOhm(25, false, 1000).ToString(System.Globalization.CultureInfo.InvariantCulture));
                 m.Nastav(25, "KTY81-221");
                 l.CekejNaLog("REM 1;RES 1980");
                 m.Nastav(1.5, "R [kOhm]");

@@ -93,7 +93,10 @@ namespace Testy
             Assert.Equal("0", Konstanty.PrevodDecToHexString("5", 4));
             Assert.Equal("0,5", Konstanty.PrevodHexToDoubleString("200000"));
             Assert.Equal("400000", Konstanty.PrevodDoublestringToHex("1"));
+            Assert.Equal("100000", Konstanty.PrevodDoublestringToHex("0,25"));
+            Assert.Equal("0A0000", Konstanty.PrevodDoublestringToHex("0.15625"));
             Assert.Equal("-2", Konstanty.PrevodHexToSignum("FFFE"));
+            Assert.Equal("-2", Konstanty.PrevodHexToSignum("FE"));
             Assert.Equal("65534", Konstanty.PrevodHexToSignum("0FFFE"));
             Assert.Equal("FFFE", Konstanty.PrevodSignumToHex("-2", 2));
             Assert.Equal("FE", Konstanty.PrevodSignumToHex("-2", 1));

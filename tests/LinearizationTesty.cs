@@ -132,6 +132,12 @@ namespace Testy
             Assert.Equal("PLAT 25.5", lin.DataKM631("Pt100 [°C]", 25.5));
             Assert.Equal("RES " + lin.ValNiOhm(50, true, 100).ToString().Replace(',', '.'), lin.DataKM631("5kNi100", 50));
             Assert.Equal("RES " + lin.ValNiOhm(50, false, 100).ToString().Replace(',', '.'), lin.DataKM631("6kNi100", 50));
+            Assert.Equal("RES 1500.005", lin.DataKM631("5kNi1000", 100));
+            Assert.Equal("RES 1617.785", lin.DataKM631("6kNi1000", 100));
+            Assert.Equal(lin.DataKM631("6kNi1000", 100), lin.DataKM631("Ni1000/TKR 6180", 100));
+            Assert.Equal(lin.DataKM631("5kNi1000", 100), lin.DataKM631("Ni1000/TKR 5000", 100));
+            Assert.Equal(lin.DataKM631("6kNi100", 100), lin.DataKM631("Ni100/TKR 6180", 100));
+            Assert.Equal(lin.DataKM631("5kNi100", 100), lin.DataKM631("Ni100/TKR 5000", 100));
             Assert.Equal("RES 1980", lin.DataKM631("KTY81-221", 25));
             Assert.Equal("RES 2000", lin.DataKM631("KTY81-2", 25));
             Assert.Equal("RES 2020", lin.DataKM631("KTY81-222", 25));

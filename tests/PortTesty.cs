@@ -137,6 +137,7 @@ namespace Testy
                 p._port.PortName = l.Cesta;
                 CRele r = new CRele();
                 r.SetPortRele(p);
+                l.CekejNaLog("<< A00A1  >> A00A1");
                 Assert.True(r.PortOK);
                 Assert.True(r.Active);
                 Assert.Equal(9600, p._port.BaudRate);

@@ -35,7 +35,7 @@ namespace Rozhrani
                  RelePort.AdCR = true;
 
                  if (!RelePort._port.IsOpen) RelePort._port.Open();
-                string ss = RelePort.mKontrolniSoucet("A00");
+                string ss = "A00";
                 ss = RelePort.Odpoved(ss);
                 if (ss !="-1") PortOK = true;
 

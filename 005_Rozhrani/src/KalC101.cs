@@ -248,9 +248,8 @@ namespace Rozhrani
 					}
 					else throw new ArgumentOutOfRangeException("Maximální napětí je 1100V");
 				}
-				// Z0 is sent in millivolts when _jednotka is "V", e.g. 0.1 becomes N100.000;
-				// NastavU sets " V" or "mV", so this branch needs _jednotka set elsewhere.
-				if (_jednotka == "V" &&(sTmp=="Z0"))
+				// Z0 is sent in millivolts when NastavU has set _jednotka to " V", e.g. 0.1 becomes N100.000.
+				if (_jednotka == " V" &&(sTmp=="Z0"))
 				{
 				dValue=value*1000;
 				}

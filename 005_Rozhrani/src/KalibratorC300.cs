@@ -1012,10 +1012,10 @@ namespace Rozhrani
         {
             kalib.SelOut("OI [mA]");
             kalib.ZapisHodnotu(Math.Abs(XII));
-            // The reversing relay is switched only for negative values; a positive value does not
-            // switch it back.
             if (XII < 0)
                 RPort.Odpoved(ReleGetCmd("RIR"));
+            else
+                RPort.Odpoved(ReleGetCmd("IN"));
         }
 
         public void SetVoltageOutput(double XVV)
@@ -1024,6 +1024,8 @@ namespace Rozhrani
             kalib.ZapisHodnotu(Math.Abs(XVV));
             if (XVV < 0)
                 RPort.Odpoved(ReleGetCmd("RUR"));
+            else
+                RPort.Odpoved(ReleGetCmd("UN"));
         }
     }
 }

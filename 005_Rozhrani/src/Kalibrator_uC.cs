@@ -280,7 +280,7 @@ namespace Rozhrani
             {
                 bool bb=false;
                 int rr=100;
-                if (!ss.Contains("6k"))
+                if (!ss.Contains("6k") && !ss.Contains("6180"))
                     bb=true;
                 if (ss.Contains("1000"))
                     rr=1000;

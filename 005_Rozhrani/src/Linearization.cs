@@ -310,7 +310,7 @@ namespace Rozhrani
 		}		
 		/// <summary>
 		/// Order matters: "kOhm" is tested before "Ohm" because it contains it, and
-		/// "6kNi100"/"5kNi100" also match the Ni1000 names, so those names take the Ni100 branches.
+		/// the Ni1000 names are tested before the Ni100 ones because "6kNi100"/"5kNi100" match them too.
 		/// </summary>
 		public string DataKM631(string Vstup, double hdnta)
 		{//вытаскивает характер датчика из строки
@@ -327,24 +327,24 @@ namespace Rozhrani
 			}
 			if (Vstup.Contains("Ohm") || Vstup.Contains("RES") || Vstup.Contains("NTC"))
 				return "RES " + (hdnta).ToString().Replace(',', '.');
-			else if(Vstup.Contains("6kNi100"))
-			{
-				hdnta=ValNiOhm(hdnta,false,100);
-				return "RES "+hdnta.ToString().Replace(',', '.');
-			}
-			else if(Vstup.Contains("5kNi100"))
-			{
-				hdnta=ValNiOhm(hdnta,true,100);
-				return "RES "+hdnta.ToString().Replace(',', '.');
-			}
-			else if(Vstup.Contains("6kNi1000"))
+			else if(Vstup.Contains("6kNi1000")||Vstup.Contains("Ni1000/TKR 6180"))
 			{
 				hdnta=ValNiOhm(hdnta,false,1000);
 				return "RES "+hdnta.ToString().Replace(',', '.');
 			}
-			else if(Vstup.Contains("5kNi1000")||Vstup.Contains("LG-Ni1000"))
+			else if(Vstup.Contains("5kNi1000")||Vstup.Contains("LG-Ni1000")||Vstup.Contains("Ni1000/TKR 5000"))
 			{
 				hdnta=ValNiOhm(hdnta,true,1000);
+				return "RES "+hdnta.ToString().Replace(',', '.');
+			}
+			else if(Vstup.Contains("6kNi100")||Vstup.Contains("Ni100/TKR 6180"))
+			{
+				hdnta=ValNiOhm(hdnta,false,100);
+				return "RES "+hdnta.ToString().Replace(',', '.');
+			}
+			else if(Vstup.Contains("5kNi100")||Vstup.Contains("Ni100/TKR 5000"))
+			{
+				hdnta=ValNiOhm(hdnta,true,100);
 				return "RES "+hdnta.ToString().Replace(',', '.');
 			}
 			else if (Vstup.Contains("Pt"))

@@ -112,7 +112,7 @@ namespace Zarizeni
 
     /// <summary>
     /// Reléová kaskáda (CRele): 'A' + dva hex znaky relé + kontrolní součet + CR; odpoví 'A',
-    /// stavem relé a součtem. Rámec se špatným součtem zůstane bez odpovědi.
+    /// stavem relé a součtem. Jiný rámec (špatný součet, jiná délka) zůstane bez odpovědi.
     /// </summary>
     public class Rele : Zarizeni
     {
@@ -124,7 +124,7 @@ namespace Zarizeni
             {
                 string ramec = Radek('\r', "\n");
                 string odpoved = null;
-                if (ramec.Length >= 5 && ramec[0] == 'A'
+                if (ramec.Length == 5 && ramec[0] == 'A'
                     && Soucet(ramec.Substring(0, ramec.Length - 2)) == ramec.Substring(ramec.Length - 2)
                     && int.TryParse(ramec.Substring(1, 2), System.Globalization.NumberStyles.HexNumber, null, out int r))
                 {

@@ -1374,7 +1374,6 @@ namespace nmspASCII
         
         public void SendReset()
         {
-            if (pMB_A) SendMB_ASC("TRA1");
             if (!pMB)
             {
                 SendCommand("TRA1");

@@ -597,10 +597,9 @@ namespace nmspASCII
             string hex = "0";
             try
             {
-                // The comma is turned into a dot before parsing, so the parse then depends on the
-                // current culture accepting a dot.
+                // The comma is turned into a dot, and the dotted text is parsed in any culture.
                 stringDouble = stringDouble.Replace(',', '.');
-                krok = Convert.ToDouble(stringDouble);
+                krok = Convert.ToDouble(stringDouble, System.Globalization.CultureInfo.InvariantCulture);
                 // Inverse of PrevodHexToDoubleString. The cast truncates toward zero, so 0.5 gives
                 // "200000". A negative value prints as eight digits, not six.
                 vysledek = (int)(krok * 4194304);
@@ -634,12 +633,12 @@ namespace nmspASCII
 
                 if (vysledek != 0)
                 {
-                    // The negative value is rebuilt from the low 16 bits of the complement plus
-                    // one. Example: "FFFE" gives ~ = 0xFFFF0001, low 16 bits 1, +1 = 2, so the
-                    // result is -2.
+                    // The negative value is rebuilt from the complement's bits of the string's own
+                    // width plus one. Example: "FFFE" gives ~ = 0xFFFF0001, low 16 bits 1, +1 = 2,
+                    // so the result is -2; "FE" gives low 8 bits 1, so -2 too.
                     vysl1 = ~vysl1;
-                    vysl1 = vysl1 << 16;
-                    vysl1 = vysl1 >> 16;
+                    vysl1 = vysl1 << (32 - poclett * 4);
+                    vysl1 = vysl1 >> (32 - poclett * 4);
                     poclett = (int)vysl1;
                     poclett++;
                     poclett = -1 * poclett;
