@@ -161,11 +161,13 @@ namespace Testy
                 Assert.Equal(12.34, a.SendDec("TFA1"), 5);
                 Assert.Equal(-1.5f, a.RdIEEE("TUA2"));
 
-                Assert.Equal("Error9", a.WrEE(0x35, 1));
+                Assert.Equal("Error9 1", Assert.Throws<Exception>(() => a.WrEE(0x35, 1)).Message);
                 Assert.Equal("AAnR9", a.PovolitKalibraci());
                 a.WrEE(0x35, 2);
                 Assert.Equal("65538", a.RdSerNum());
                 Assert.Equal("A04D20000", a.SendMsg("TKA1"));
+                Assert.Equal("86a0; 0; ", a.SendMsg("kalRawU2"));
+                Assert.Equal("86a0; 0; ", a.SendMsg("kalRawI2"));
                 a.NdReset = true;
                 a.SendReset();
                 Assert.False(a.NdReset);
@@ -203,6 +205,7 @@ namespace Testy
                 Assert.False(a.SendFc4(1, 0x3000, 1, out v));
                 Assert.Equal(new ushort[] { 0x8402 }, v);
                 Assert.Equal(new ushort[] { 0x8302 }, a.RdRAMEE(3, 0x3000, 1));
+                Assert.Equal("Error 84", Assert.Throws<Exception>(() => a.RdEE(0x2000)).Message);
                 Assert.Throws<Exception>(() => a.SendSpc(new byte[] { 1, 0x70, 0, 0, 0, 0 }, out v));
             }
             using (Linka l = Linka.Par())
@@ -218,6 +221,7 @@ namespace Testy
                 Assert.False(a.SendFc3(1, 0x1032, 1, out v));
                 Assert.Null(v);
                 Assert.Equal("CRC error", a.modbusStatus);
+                Assert.Equal("-1", a.SendCommand("TOA3F8000000000"));
             }
         }
 
@@ -233,6 +237,9 @@ namespace Testy
                 a.WrEE(0x36, 0x0105);
                 l.CekejNaLog("<< :010610360105AD");
                 Assert.Equal(0x0105, a.RdEE(0x36));
+                Assert.Equal("0105", a.RdEEs(0x36));
+                a.VerEE("00360105");
+                Assert.False(a.NdReset);
                 Assert.Equal(":0103020601F3\r\n", a.SendMsg("TMA0033"));
                 Assert.StartsWith(":01030200", a.SendMB_ASC("TDA1"));
                 a.NdReset = true;

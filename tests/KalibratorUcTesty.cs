@@ -144,6 +144,9 @@ namespace Testy
                     new object[] { "U [V]", 21.0 }, new object[] { "U [V]", -3.0 }, new object[] { "NTC", 1.0 } })
                     Assert.Throws<Exception>(() => k.Nastav((double)p[1], (string)p[0]));
                 Assert.Equal(0.177f, k.GetOut(0x02));
+                k.NastavU(-500, "mV");
+                Assert.Equal("U [V]", k.lastVOut.Kind);
+                Assert.Equal(-0.5, k.GetOut(0x02), 3);
 
                 // the input is selected by the output kind without its leading 'I'
                 k.Nastav(0, "II [mA]");
@@ -160,11 +163,13 @@ namespace Testy
                 Kalibrator_uC k = Otevri(l);
                 Assert.True(k.SetVal(0, "IU [V]"));
                 Assert.Equal("IU [V]", k.lastVIn.Kind);
-                Assert.False(k.SetVal(3000, "U [mVH]"));
+                Assert.True(k.SetVal(3000, "U [mVH]"));
                 Assert.Equal("U [V]", k.lastVOut.Kind);
                 Assert.Equal(3, k.GetOut(0x02));
-                Assert.False(k.SetVal(600, "R [Ohm]"));
+                Assert.True(k.SetVal(600, "R [Ohm]"));
                 Assert.Equal("R [kOhm]", k.lastVOut.Kind);
+                Assert.Equal(0.6, k.GetOut(0x02), 3);
+                l.CekejNaLog("41-81-00-00-17-70");
                 int zapisu = Regex.Matches(l.Log, "41-8").Count;
                 Assert.False(k.SetVal(6000, "R [kOhm]"));
                 Assert.False(k.SetVal(51, "I [mA]"));
@@ -224,10 +229,11 @@ namespace Testy
                 Assert.Equal(1, h.IorU());
                 Assert.Equal(12.5f, h.ZmerVystup());
                 Assert.Equal(12.5, h.UstalenaHodnota(), 3);
+                h.KontrolaVystupu();
+                h.sHPOutTyp = "V";
                 Assert.Throws<ComunicationException>(() => h.KontrolaVystupu());
                 h.PrepniIU("IV");
                 Assert.Equal(0, h.IorU());
-                h.sHPOutTyp = "V";
                 h.KontrolaVystupu();
                 h.SetManual();
                 l.CekejNaLog("<< SYST:LOC  >> (nic) [VOLT LOC");
@@ -253,6 +259,9 @@ namespace Testy
                 Assert.Equal("A5C", f.ReleGetCmd("RIR"));
                 Assert.Equal("", f.ReleGetCmd(""));
                 Assert.Null(f.ReleGetCmd("XX"));
+                double offset, zesileni, max, min;
+                // no output selected yet: setting it fails, so nothing is measured
+                Assert.False(f.RdMeze(out offset, out zesileni, out max, out min));
 
                 f.ConfigureVoltageVoltage();
                 Assert.Equal("IU [V]", k.lastVIn.Kind);
@@ -272,7 +281,6 @@ namespace Testy
                 f.KalMax = 20;
                 f.KalMin = 4;
                 f.InMax = 20;
-                double offset, zesileni, max, min;
                 Assert.True(f.RdMeze(out offset, out zesileni, out max, out min));
                 Assert.Equal(20, max, 3);
                 Assert.Equal(4, min, 3);

@@ -110,7 +110,8 @@ namespace Testy
                 Assert.Contains("STB 0,0,0,1,1,0", k.ReadC300Response(""));
                 Assert.Throws<ComunicationException>(() => k.ZapniKanal(4, 230, 5, 0, 1, "L", 0));
                 // kanal 4 leaves the command empty, which the device refuses
-                l.CekejNaLog("<<   >> ERR");
+                for (int i = 0; i < 150 && Pocet(l, "<<   >> ERR") < 4; i++)
+                    System.Threading.Thread.Sleep(20);
                 Assert.Equal(4, Pocet(l, "<<   >> ERR"));
             }
         }
@@ -246,6 +247,9 @@ namespace Testy
                 k.Reset();
                 k.KontrolaOdpovedi();
                 l.CekejNaLog(">> Z2,N7.000,F0,S");
+                k.VstupNe0();
+                l.CekejNaLog("(nic) Z2,N7.000,F0,O");
+                Assert.Equal(0, Pocet(l, "Z2N7.000F0O"));
             }
         }
 

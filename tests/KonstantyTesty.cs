@@ -74,13 +74,13 @@ namespace Testy
             Assert.Throws<IndexOutOfRangeException>(() => Konstanty.VystupLo = 21);
             Assert.Equal(20, Konstanty.VystupHi);
 
-            Rozsah(" V", 0, 50);
-            Assert.Equal(50, Konstanty.VystupHi);
+            Rozsah(" V", 0, 10);
             Assert.Throws<IndexOutOfRangeException>(() => Konstanty.VystupLo = 11);
+            Assert.Equal(10, Konstanty.VystupHi);
 
             Konstanty.vystupTyp = "V";
             Konstanty.VystupHi = 7;
-            Assert.Equal(50, Konstanty.VystupHi);
+            Assert.Equal(10, Konstanty.VystupHi);
         }
 
         [Fact]

@@ -95,6 +95,8 @@ namespace Testy
                     Assert.Equal(i * 5, Hex(k[i]));
                 Assert.Equal("0000", k[33]);
                 Assert.Equal("FFFF", k[34]);
+                double min3 = 0, max3 = 64;
+                Assert.Equal("7FFF", lin.MkLinTable(klesajici, ref min3, ref max3, 1, 1)[34]);
             }
             finally
             {

@@ -135,6 +135,11 @@ namespace Testy
                 Assert.Throws<ESpatnaHodnota>(() => p.value_int = -501);
                 Assert.Equal(4.5m, p.value);
                 Assert.Equal(2, zmen);
+
+                p.min = 60;
+                p.max = -10;
+                Assert.Equal(-5m, p.min);
+                Assert.Equal(50m, p.max);
             }
         }
 

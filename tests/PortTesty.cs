@@ -57,7 +57,7 @@ namespace Testy
         }
 
         [Fact]
-        public void Port_SpatnySoucetUkazeChybuAOdpovedVrati()
+        public void Port_SpatnySoucetUkazeChybuAVratiTimeout()
         {
             using (Linka l = Linka.Par())
             using (SerialPort druhy = l.DruhyKonec())
@@ -69,7 +69,7 @@ namespace Testy
                 string odp;
                 using (okna)
                     odp = p.Prijmi();
-                Assert.Equal("A12", odp);
+                Assert.Equal(Port.read_timeout, odp);
                 Assert.Equal(new[] { "Chyba|Chyba kontrolního součtu." }, okna.Zpravy);
                 druhy.Write("\r");
                 Assert.Equal(Port.read_timeout, p.Prijmi());

@@ -18,6 +18,9 @@ namespace Testy
             f.brejk = true;
             Exception e = Assert.ThrowsAny<Exception>(() => f.Cekej(4));
             Assert.Equal("BREAK", e.Message);
+            DateTime t = DateTime.Now;
+            f.NOP(0.2);
+            Assert.True(DateTime.Now - t >= TimeSpan.FromSeconds(0.2));
         }
 
         [Fact]

@@ -73,6 +73,7 @@ namespace Testy
                 Assert.Equal("no", kalibrovat.KalibValmin);
                 SkupPolozka tune = sk.Polozka.First(p => p.modPolozek == ModPolozek.TUNE);
                 Assert.Equal(0x41, tune.TNadrL);
+                Assert.Equal(0x40, tune.TNadrH);
                 Assert.Equal(12.5, sk.Polozka[0].TestVal);
                 Assert.StartsWith("Připojte čidlo\r\n\r\nPro pokaračování", sk.Polozka.First(p => p.typ == "hlaska").Hlaska);
                 Assert.Equal("Pt100 [°C]", s.GetSkupina("Konec").Polozka.Single().typ);
@@ -142,7 +143,7 @@ namespace Testy
             {
                 Skripty s = new Skripty();
                 s.LinearRwtSt2("RTD", null, null);
-                Assert.Equal(new[] { "Pt100 -200 ..0850 3W", "Ni1000 -060 ..0180 2W", "Pot 0000 ..0100" }, s.LLinear.Select(x => x.LineName));
+                Assert.Equal(new[] { "Pt100 -200..0850 3W", "Ni1000 -060..0180 2W", "Pot 0000..0100" }, s.LLinear.Select(x => x.LineName));
                 LinearFiles pt = s.LLinear[0];
                 Assert.Equal(new[] { -200, 850 }, pt.Limits);
                 Assert.Equal(new[] { -60, 180 }, s.LLinear[1].Limits);
@@ -161,12 +162,13 @@ namespace Testy
                 Assert.Equal(new[] { "0A1B", "0C2D", "0E3F" }, r.Lindata);
 
                 s.LinearRwtSt2("RTD", "3W", null);
-                Assert.Equal(new[] { "Pt100 -200 ..0850 3W", "Pot 0000 ..0100" }, s.LLinear.Select(x => x.LineName));
+                Assert.Equal(new[] { "Pt100 -200..0850 3W", "Pot 0000..0100" }, s.LLinear.Select(x => x.LineName));
                 s.LinearRwtSt2("TC", null, "2W");
                 Assert.Empty(s.LLinear);
                 s.LinearRwtSt2("TC", null, null);
                 Assert.Equal(new[] { -100, 1200 }, s.LLinear.Single().Limits);
                 Assert.Equal(new[] { 0, 0 }, s.RdVal("bez tecky"));
+                Assert.Equal(new[] { 100, 400 }, s.RdVal("X 0100.-0400"));
             }
             finally
             {

@@ -11,7 +11,7 @@ namespace FceC {
         public bool CzCultre = false;
         public VystupUI vystupUI;
         public void NOP(double durationSeconds) {
-            System.TimeSpan duration = new System.TimeSpan(0, 0, 0, 0, 3);
+            System.TimeSpan duration = System.TimeSpan.FromSeconds(durationSeconds);
 
             TimeSpan d = new TimeSpan();
             d = d.Add(duration);

@@ -153,11 +153,12 @@ namespace Komunikace
                 if (_ks)
                 {
                     // The last two characters of the reply are taken as the hex checksum; a
-                    // mismatch is only shown, and the reply is still returned. A reply shorter
-                    // than two characters throws and returns read_timeout.
+                    // mismatch is shown and returns read_timeout. A reply shorter than two
+                    // characters throws and returns read_timeout.
                     if (data != mKontrolniSoucet(data.Substring(0,data.Length-2)))
                     {
                         MessageBox.Show(rMag.GetString("ErrorCRC"),rMag.GetString("Error"),MessageBoxButtons.OK,MessageBoxIcon.Error);
+                        return read_timeout;
                     }
                     // A leading ">" prompt is cut off when MaskovatSipku is set, along with the
                     // checksum in checksum mode. An empty reply makes Substring throw, and
@@ -236,6 +237,7 @@ namespace Komunikace
                     MessageBox.Show(rMag.GetString("VyberPortuNelze"), rMag.GetString("VyberPortu"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
+            vyber.Dispose();
         }
 
         public void DialogBaudRychlost()
@@ -259,6 +261,7 @@ namespace Komunikace
             dialog.Text = nadpis;
 
             DialogResult can = dialog.ShowDialog();
+            dialog.Dispose();
             if (can == DialogResult.OK)
                 return dialog.rychlost;
             else

@@ -48,7 +48,7 @@ namespace Komunikace
         {
             set
             {
-                if (_min < _max)
+                if (value < _max)
                 {
                     _min = value;
                     trbPosuvnik.Minimum = Convert.ToInt32(value * _mista);
@@ -70,8 +70,8 @@ namespace Komunikace
             set
             {
                 // Builds 10^value, and zero or negative places leave 1. For example, 2 gives 100
-                // and an Increment of 0.01. The track bar limits are then rescaled from the
-                // current min and max.
+                // and an Increment of 0.01. The track bar limits and position are then rescaled
+                // from the current min, max and value.
                 _mista = 1;
                 for (int i = 1; i <= value; i++)
                     _mista *= 10;
@@ -80,8 +80,11 @@ namespace Komunikace
                 txtCislo.DecimalPlaces = value;
 
                 //nastavení minima a maxima u trackbaru 
+                trbPosuvnik.ValueChanged -= trbPosuvnik_ValueChanged;
                 trbPosuvnik.Minimum = Convert.ToInt32(_min * _mista);
                 trbPosuvnik.Maximum = Convert.ToInt32(_max * _mista);
+                trbPosuvnik.Value = Convert.ToInt32(_value * _mista);
+                trbPosuvnik.ValueChanged += trbPosuvnik_ValueChanged;
             }
         }
 
@@ -89,7 +92,7 @@ namespace Komunikace
         {
             set
             {
-                if (_max > _min)
+                if (value > _min)
                 {
                     _max = value;
                     trbPosuvnik.Maximum = Convert.ToInt32(value * _mista);

@@ -85,8 +85,8 @@ namespace Rozhrani
             hpp._port.DtrEnable = true;    
             hpp._wait = 200;
             if (!hpp._port.IsOpen) hpp._port.Open();
-            ResetHp();
-            KontrolaHp();
+            try { ResetHp(); KontrolaHp(); }
+            catch { hpp._port.Close(); throw; }
             PortOK = true;
         }
 
@@ -168,8 +168,9 @@ namespace Rozhrani
         }
 
         /// <summary>
-        /// Waits on DSR with no timeout. In current mode the reading is multiplied by 1000, so
-        /// 0.0125 becomes 12.5. When prijemHPOk is false, the previous value is returned unchanged.
+        /// Waits on DSR for up to 1 s and then throws. In current mode the reading is multiplied by
+        /// 1000, so 0.0125 becomes 12.5. When prijemHPOk is false, the previous value is returned
+        /// unchanged.
         /// </summary>
         public float ZmerVystup()
         {
@@ -179,12 +180,16 @@ namespace Rozhrani
                 string mil="0";
 
                 hpp.Odesli("SYST:REM\n");
+                cas = true;
+                ZapniTimer(1000);
                 do  { }
-                while (!hpp._port.DsrHolding);
+                while (!hpp._port.DsrHolding && cas);
 
                 hpp.Odesli("READ?\n");
                 do { }
-                while (!hpp._port.DsrHolding);
+                while (!hpp._port.DsrHolding && cas);
+                Clock.Stop();
+                if (!cas) throw new ComunicationException("Multimetr nekomunikuje");
 
                   mil = hpp.Prijmi();
                   hodnotaVystup = Rf.StringToDouble(mil);
@@ -304,14 +309,14 @@ namespace Rozhrani
         public string sHPOutTyp = "mA";
         /// <summary>
         /// ZmerVystup is already scaled by 1000 in current mode, so the thresholds apply to that
-        /// scaled value.
+        /// scaled value: 14 mA and 11 V.
         /// </summary>
         public void KontrolaVystupu()
         {
             double hh = ZmerVystup();
             
             if (sHPOutTyp == "mA")
-                if (hh > 0.014)throw (new ComunicationException("Převodník má nastavený napěťový výstup a máme měřit proud!"));
+                if (hh > 14)throw (new ComunicationException("Převodník má nastavený napěťový výstup a máme měřit proud!"));
             if(sHPOutTyp == "V")
                 if (hh > 11) throw (new ComunicationException("Převodník má nastavený proudový výstup a máme měřit napětí!"));
          }

@@ -138,18 +138,18 @@ namespace Rozhrani
 			napetiC = 0;
 			ProudAC = false;
 			KalBtn0 = true;
+			sHodnota = null; frRange = null;
 			Send("S C");
 		}
 
 		/// <summary>
-		/// The getter reads frekvenceC, which the setter never assigns; the setter stores the value
-		/// in FreqenceC.
+		/// The setter stores the value in FreqenceC, which the getter reads.
 		/// </summary>
 		public double Frekvence
 		{
 			get
 			{
-				return frekvenceC;
+				return FreqenceC;
 			}
 			set
 			{

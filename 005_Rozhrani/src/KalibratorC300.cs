@@ -881,7 +881,7 @@ namespace Rozhrani
             }
             catch
             {
-                return false;
+                throw;
             }
         }
         private bool Steady(out double aktualni)
@@ -904,7 +904,8 @@ namespace Rozhrani
         }
         /// <summary>
         /// The reading taken by Steady plus one more reading are averaged, so the loop runs once
-        /// and dividing by 2 is correct. The result of SetOutKal is ignored here.
+        /// and dividing by 2 is correct. A false result of SetOutKal (the reading did not reach
+        /// eqval) is ignored here; an error while setting the output throws.
         /// </summary>
         private double RdKal3x(double val, int dTime)		//Prumer ze 2 namerenych hodnot, pokud se na kalibratoru nastavi poadovana velièina 
         {													//a po ustaleni je hodnota na jakmiku pøijatelná funkce spoèítá prùmìr 

@@ -129,10 +129,10 @@ namespace Rozhrani
             if ( jednotka =="mV")
             {
                 // In mV, values above 200 or between -20.2 and -202.2 use the mVH range. Values
-                // above 2000 switch to volts, so 2500 mV is sent as 2.5 V.
+                // above 2000 or below -202.2 switch to volts, so 2500 mV is sent as 2.5 V.
                 if (hodnota > 200) { h ="U [mVH]";hdt=hodnota; }
                 if (hodnota < -20.2 && hodnota > -202.2) { h = "U [mVH]"; hdt = hodnota; }
-                if (hodnota > 2000) { h = "U [V]"; hdt = hodnota / 1000; }
+                if (hodnota > 2000 || hodnota < -202.2) { h = "U [V]"; hdt = hodnota / 1000; }
             }
             else
             {
@@ -553,8 +553,9 @@ namespace Rozhrani
             }
             else
             {
-                // Resistance above 505 ohms moves to the kOhm range, but val is not divided here.
-                // Ranges over 5050 return false.
+                // Resistance above 505 ohms moves to the kOhm range, but val is not divided here;
+                // ZapisHodnotu divides it once OutputA names the range. Ranges over 5050 return
+                // false.
                 if (units == "R [Ohm]" && val > 505)
                 {
                     units = "R [kOhm]";
@@ -588,9 +589,9 @@ namespace Rozhrani
                         try
                         {
                             SetOutputType(GetVystup(units));
+                            OutputA = units;
                             ZapisHodnotu(val);
-                            // This returns false on both the success path and the failure path.
-                            return false;
+                            return true;
                         }
                         catch
                         {
@@ -927,6 +928,7 @@ namespace Rozhrani
 
         public List<VystupNastaveni> FillOutputs()
         {
+            XmlReader xr = null;
             try
             {
             // The list is replaced before parsing, so a failed load leaves it partly filled and
@@ -934,7 +936,6 @@ namespace Rozhrani
             Vystupy=new List<VystupNastaveni>();
 
 
-            XmlReader xr;
                  // These three serial numbers load outputs200.xml, and all others load
                  // outputs2000p.xml. The file path is relative to the current directory.
                  if (SerNumKal == 36945 || SerNumKal == 16443 || SerNumKal == 25051)
@@ -964,10 +965,12 @@ namespace Rozhrani
                     Vystupy.Add(ls);
                 }
             }
+            xr.Close();
             return Vystupy;
            }
            catch (Exception ww)
            {
+               if (xr != null) xr.Close();
                MessageBox.Show(ww.ToString(),"Chyba",MessageBoxButtons.OK,MessageBoxIcon.Error);
                return null;
            }

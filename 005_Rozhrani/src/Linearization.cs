@@ -481,7 +481,7 @@ namespace Rozhrani
 			if (minRC == 0)
 			{
 				radek[33] = Convert.ToString((int)(min / maxRC * 0x10000), 16).ToUpper().PadLeft(4, '0');
-				radek[34] = Convert.ToString((int)(table[table.Length - 2].y / maxRC * 0xffff), 16).ToUpper().PadLeft(4, '0');
+				radek[34] = Convert.ToString((int)(max / maxRC * 0xffff), 16).ToUpper().PadLeft(4, '0');
 			}
 			else
 			{

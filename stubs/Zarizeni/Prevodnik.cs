@@ -396,7 +396,8 @@ namespace Zarizeni
                         {
                             if (!odemceno)
                                 return Vyjimka(f, 9);
-                            int senzor = q[3] == 0x31 ? q[4] & 0xF : q[3] == 1 ? q[4] & 0xF : q[3] & 0xF;
+                            // TK: senzor v bajtu 3; kalRawU (7 bajtů): kanál v bajtu 4; kalRawI (8 bajtů): v bajtu 5
+                            int senzor = q.Length == 8 ? q[5] & 0xF : q.Length == 7 ? q[4] & 0xF : q[3] & 0xF;
                             reg[0x1050 + senzor] = (ushort)Cteni(senzor == 2 ? 2 : 1);
                             odpoved = Slova(q[0], f, new[] { reg[0x1050 + senzor], (ushort)resetu });
                             break;
@@ -436,6 +437,9 @@ namespace Zarizeni
             List<byte> r = new List<byte> { prvni, Bajt(), Bajt() };
             int delka = DelkaRtu(r[1], r[2]);
             while (r.Count < delka)
+                r.Add(Bajt());
+            // rámec 0x4B nese jeden až tři datové bajty: končí tam, kde sedí CRC
+            while (delka == 6 && r.Count < 8 && !Crc(r.ToArray(), r.Count - 2).SequenceEqual(r.Skip(r.Count - 2)))
                 r.Add(Bajt());
             byte[] q = r.ToArray();
             byte[] crc = Crc(q, q.Length - 2);

@@ -638,9 +638,10 @@ namespace nmspASCII
                     a = GetResponse( out response, 8);
                     int mlts1 =  DateTime.Now.Millisecond;
                     mlts1-=mlts;
-                    // A reply with another function code returns Error plus the byte at index 2,
-                    // the exception code for an exception reply, without a CRC check.
-                    if (response[1] != 0x6) return "Error"+response[2];
+                    // A reply with another function code returns -1 with Error plus the byte at
+                    // index 2, the exception code for an exception reply, in modbusStatus, without
+                    // a CRC check.
+                    if (response[1] != 0x6) { modbusStatus = "Error" + response[2]; return "-1"; }
                 }
                 catch (Exception e)
                 {
@@ -845,7 +846,7 @@ namespace nmspASCII
                     { }
                }
                ushort[] values;
-               SendSpc(mbyt, out values);
+               if (!SendSpc(mbyt, out values)) return "-1";
                return MBREsp;
             }
 
@@ -1102,9 +1103,10 @@ namespace nmspASCII
             else if (pMB )
             {
   
-                 // Modbus reads use register adrs + 0x1000. A failed read leaves vals null, and
-                 // the indexing throws to the caller.
-                 SendFc3(address, (ushort)((ushort)adrs + 0x1000), 1, out vals);
+                 // Modbus reads use register adrs + 0x1000. A failed read or an exception reply
+                 // throws to the caller.
+                 if (!SendFc3(address, (ushort)((ushort)adrs + 0x1000), 1, out vals))
+                     throw new Exception(modbusStatus);
 
                 dd = (short)vals[0];
                 return dd;
@@ -1173,8 +1175,8 @@ namespace nmspASCII
             string sss; string szhod;
             int ee; uint g1, g2, g3; string ss;string sk;
             
-            // In Modbus ASCII mode adrs is not used; register 0x1033 is read every time.
-            if (pMB_A) return SendMB_ASC("TMA0033");            // novy Nx75
+            // In Modbus ASCII mode the reply's data word, at index 7, is returned.
+            if (pMB_A) return SendMB_ASC("TMA" + Convert.ToString(adrs, 16).PadLeft(4, '0').ToUpper()).Substring(7, 4);            // novy Nx75
             if (pMB)
             {
                 if (MB_Obsatix)
@@ -1183,7 +1185,7 @@ namespace nmspASCII
                     return szhod;
                 }
                 if (!SPort._port.IsOpen) SPort._port.Open();
-                SendFc3(address, (ushort)(adrs + 0x1000), 1, out bb);
+                if (!SendFc3(address, (ushort)(adrs + 0x1000), 1, out bb)) throw new Exception(modbusStatus);
 
                 szhod = Convert.ToString(bb[0], 16).PadLeft(4, '0').ToUpper();
                 return szhod;
@@ -1519,11 +1521,11 @@ namespace nmspASCII
             byte[] lrc = new byte[2];
             int lnr = 8;
             // The frame length is set by the request, not by the input length: 8 bytes by default,
-            // 6 when byte 2 is 0x4B, 4 for function 17, the whole input when it is longer than 8
-            // (WrEE_ACM's data). A shorter input is padded with zeros, so {addr, 0x67, 0xEC, 0x21}
-            // goes out as those four bytes, two zeros and the CRC. The last two bytes always
-            // receive the CRC.
-            if (Rqstm.Length > 2) if (Rqstm[2] == 0x4b) lnr = 6;
+            // the input plus the CRC when byte 2 is 0x4B, 4 for function 17, the whole input when
+            // it is longer than 8 (WrEE_ACM's data). A shorter input is padded with zeros, so
+            // {addr, 0x67, 0xEC, 0x21} goes out as those four bytes, two zeros and the CRC. The
+            // last two bytes always receive the CRC.
+            if (Rqstm.Length > 2) if (Rqstm[2] == 0x4b) lnr = Rqstm.Length + 2;
             if (Rqstm[1] == 17) lnr = 4;
             if (Rqstm[1] == 5) lnr = 8;
             if (Rqstm.Length > 8) lnr = Rqstm.Length;
@@ -1820,7 +1822,7 @@ namespace nmspASCII
                                 return RdIEEE(SRqs);
                             }
 
-                            SendFc3(address, 0x1029, 1, out shdata);                   // ziskani dec.mista
+                            if (!SendFc3(address, 0x1029, 1, out shdata)) throw new Exception(modbusStatus); // ziskani dec.mista
                             // Bits 14-15 of register 0x1029 give the number of decimal places.
                             // 0x8000 gives 2, so the reading is divided by 100.
                             powii = (shdata[0] >> 14) & 3;
@@ -2232,6 +2234,10 @@ namespace nmspASCII
                 mbyt[0] = address;
                 mbyt[4] = (byte)(ss[7] & 0xf);
                 SendSpc(mbyt, out values);
+                tmps = "";
+                for (int i = 0; i < values.Length; i++)
+                    tmps = tmps + Convert.ToString(values[i],16) + "; ";
+                return tmps;
             }
 
             if (ss.Contains("kalRawI"))
@@ -2260,7 +2266,7 @@ namespace nmspASCII
                         case 'Q':
                             // Q requests go out as function 0x42 to address 1, fixed in the hex
                             // string, with the hex after index 3 as payload.
-                            SendSpc(ConvToByte("0142" + ss.Remove(0, 3)), out values);
+                            if (!SendSpc(ConvToByte("0142" + ss.Remove(0, 3)), out values)) return "-1";
                             return MBREsp;
                     }
               }

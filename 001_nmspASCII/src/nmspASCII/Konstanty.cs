@@ -123,14 +123,15 @@ namespace nmspASCII
                 // other vystupTyp, or null, the assignment is silently ignored.
                 if (vystupTyp == "mA")
                 {
-                    // In mA the upper end may not exceed MaxVystupIcislo. In V, VystupHi has no
-                    // upper check.
+                    // In mA the upper end may not exceed MaxVystupIcislo, in V MaxVystupUcislo.
                     if (value > MaxVystupIcislo)
                         throw new IndexOutOfRangeException("Prekroceni vystupu");
                     vystupHi = value;
                 }
                 if (vystupTyp == " V")
                 {
+                    if (value > MaxVystupUcislo)
+                        throw new IndexOutOfRangeException("Prekroceni vystupu");
                     vystupHi = value;
                 }
             }

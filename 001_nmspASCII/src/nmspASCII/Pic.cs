@@ -192,9 +192,8 @@ namespace nmspASCII
                 Rf.Cekej(100);
                 data += Convert.ToInt32(po, 16);
             }
-            // Integer division, so the fraction is lost. Example: a sum of 7 over 2 samples
-            // returns 3.
-            return (data / pocet);
+            // The sum is divided as a double, so a sum of 7 over 2 samples returns 3.5.
+            return ((double)data / pocet);
         }
         /// <summary>
         /// S 1. AD. Od 29.7.14 nutno použít, enkoder u ADC vyhodnocuje +/- Chybí zde rozlišení
@@ -211,7 +210,7 @@ namespace nmspASCII
             int data1 = 1;
             int data2 = 2;
             string po;
-            string[] uuu = new String[30];
+            string[] uuu = new String[pocet];
 
             int f = 100;
 
@@ -235,15 +234,15 @@ namespace nmspASCII
             {
 
                 po = CtiPic(adres);
-                // uuu has 30 slots, so pocet above 30 throws IndexOutOfRangeException.
+                // uuu has one slot per sample.
                 uuu[i] = po;
                 Rf.Cekej(150);
                 data += Convert.ToInt16(po, 16);
 
             }
-            // Integer division truncates the average toward zero before it is widened to double.
-            // pocet 0 throws DivideByZeroException.
-            return (data / pocet);
+            // The sum is divided as a double, so the fraction is kept. pocet 0 gives NaN or
+            // infinity.
+            return ((double)data / pocet);
         }
         public double PrumerPicPrikaz(string prikaz, double pocet, int cek)
         {
@@ -530,8 +529,7 @@ namespace nmspASCII
 
         public void ZapisPicDoEeprom()
         {
-            // Failures of the store command are swallowed, so the caller cannot tell whether the
-            // values reached EEPROM.
+            // A failure of the store command reaches the caller.
             try
             {
                 slovo = "mz";
@@ -539,7 +537,7 @@ namespace nmspASCII
                 Rf.Cekej(200);
             }
             catch
-            {}
+            { throw; }
         }
         #endregion
  #region ovládání AD
@@ -1073,12 +1071,12 @@ namespace nmspASCII
                 ZapisPic(KonstantyDc.adrKHi, KonstantyDc.slovoHi);
                 #endregion
                 // This conversion's slovoLo and slovoHi are sent by the posun writes below, after
-                // the try block. If anything in the try throws first, those writes send whatever
-                // words were converted last.
+                // the try block. If anything in the try throws, it reaches the caller, and nothing
+                // more is written, stored or reset.
                 KonstantyDc.ConvertFloatToHexStringInt16(posun);
             }
             catch
-            {}
+            { throw; }
             #region POSUN
             ZapisPic(KonstantyDc.adrPosunLo, KonstantyDc.slovoLo);
             ZapisPic(KonstantyDc.adrPosunHi, KonstantyDc.slovoHi);

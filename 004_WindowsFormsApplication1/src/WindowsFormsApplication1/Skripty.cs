@@ -82,9 +82,9 @@ namespace WindowsFormsApplication1
 
         /// <summary>
         /// Reads two 4-digit numbers around the first dot in a linearization name and returns them
-        /// as {low, high}. The first is the four characters ending four places before the dot, the
-        /// second the four starting two places after it. For "...0100 .. 0400" shaped names, "X
-        /// 0100.-0400" gives {100, 400}.
+        /// as {low, high}. The first is the four characters just before the dot, the second the
+        /// four starting two places after it. For "...0100..0400" shaped names, "X 0100.-0400"
+        /// gives {100, 400}.
         /// </summary>
         public Int32[] RdVal(string ss)
         {
@@ -99,7 +99,7 @@ namespace WindowsFormsApplication1
                 // i now points one past the dot; the two Substring offsets below are measured from
                 // this position.
                 i++;
-                string s2 = ss.Substring(i - 6, 4);
+                string s2 = ss.Substring(i - 5, 4);
                 sR[0] = Convert.ToInt16(s2);
                 s2 = ss.Substring(i + 1, 4);
                 sR[1] = Convert.ToInt16(s2);
@@ -136,6 +136,7 @@ namespace WindowsFormsApplication1
             // mm and New are never set to anything but their initial values here, so the
             // replace-in-place branch in the text handler never runs in this method.
             Boolean rutOn = false; Int32 mm = 0;
+            try {
             while (rd1.Read())
             {
                 index++;
@@ -180,12 +181,11 @@ namespace WindowsFormsApplication1
                                      rutOn = true;
                                      continue;
                                 case "Linear":
-                                    // LLinearT is one object reused across Linear elements and
-                                    // only its lists are renewed here, so an entry already added
-                                    // to LLinear would share the object with the next one. The
-                                    // lists are replaced before the class test so Include and text
-                                    // from a non-matching entry cannot append to the previous
-                                    // match.
+                                    // LLinearT is a struct reused across Linear elements; LLinear
+                                    // keeps a copy of it, and its lists are renewed here so the
+                                    // copies share none. The lists are replaced before the class
+                                    // test so Include and text from a non-matching entry cannot
+                                    // append to the previous match.
                                     LLinearT.LinearInc = new List<string>();
                                     LLinearT.LinearData = new List<string>();
                                     LLinearT.Limits = new Int32[2];
@@ -307,7 +307,7 @@ namespace WindowsFormsApplication1
                     }
 
             }
-            rd1.Close();
+            } finally { rd1.Close(); }
         }
 
         /// <summary>
@@ -318,6 +318,7 @@ namespace WindowsFormsApplication1
         {
             // On any error the message is shown and null is returned, so callers must test the
             // result for null.
+            XmlReader rd1 = null;
             try
             {
                 // Also empties Kalib, VystupData, Skupina, OJK and Kalibrovani, so data loaded by
@@ -325,8 +326,6 @@ namespace WindowsFormsApplication1
                 kalib_uC.Vystupy = new List<Rozhrani.VystupNastaveni>();
                 Kalib = new List<Kalibrace>(); VystupData = new List<Data>();
                 Skupina = new List<Skupina>(); OJK = new List<Osvedceni>(); this.Kalibrovani = new List<Kalibrovani>();
-
-                XmlReader rd1;
 
                 // These three NumKal values select outputs200.xml; every other value uses
                 // outputs2000p.xml. The same selection is repeated in Fill and the two must be
@@ -369,10 +368,12 @@ namespace WindowsFormsApplication1
                         }
                     }
                 }
+                rd1.Close();
                 return(kalib_uC.Vystupy);
             }
             catch (Exception ep)
             {
+                if (rd1 != null) rd1.Close();
                 MessageBox.Show(ep.ToString(), "Chyba", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             return null;
@@ -699,11 +700,10 @@ namespace WindowsFormsApplication1
                                             case "hlaska":
                                                 pol.typ = "hlaska";
                                                 pol.KTime_ms = Convert.ToInt16(rd1.GetAttribute("delayms"));
-                                                // The object is added with the prompt text appended,
-                                                // then Hlaska is set back to the bare text. pol is
-                                                // the same object that was added, so the list entry
-                                                // ends up with the bare text; the appended prompt is
-                                                // not what remains stored.
+                                                // The step is added with the prompt text appended;
+                                                // pol is a struct, so the list keeps that copy and
+                                                // setting Hlaska back to the bare text afterwards
+                                                // does not change it.
                                                 pol.Hlaska= rd1.GetAttribute("hlaska")+ "\r\n\r\nPro pokaračování stiskněte OK. Pokud stisknete Storno, kalibrace bude ukončena";
                                                 pol.modPolozek = ModPolozek.Hlaska;
                                                 skup.Polozka.Add(pol);
@@ -719,9 +719,8 @@ namespace WindowsFormsApplication1
                                                 pol.modPolozek = ModPolozek.Hlaska;
                                                 pol.MsgBox =Convert.ToBoolean(rd1.GetAttribute("txMsg"));
                                                 skup.Polozka.Add(pol);
-                                                // As with hlaska, this reassigns the object already
-                                                // in the list, so the stored text is whatever is
-                                                // read last.
+                                                // As with hlaska, this changes only pol, not the copy
+                                                // already in the list.
                                                 pol.Hlaska= rd1.GetAttribute("Hlaska");
                                                 break;
                                         #endregion
@@ -830,11 +829,10 @@ namespace WindowsFormsApplication1
                                         #endregion
                                             #region Kalibrovat
                                             case "Kalibrovat":
-                                                // With EEBlock present, the same object is first
-                                                // added as an EEPROM step and then rewritten below
-                                                // as the Kalibrovat step and added again. Both list
-                                                // entries are the same object, so the EEPROM fields
-                                                // are lost and the step appears twice.
+                                                // With EEBlock present, pol is first added as an
+                                                // EEPROM step and then rewritten below as the
+                                                // Kalibrovat step and added again. pol is a struct,
+                                                // so the list holds both steps, EEPROM first.
                                                 ss1 = rd1.GetAttribute("EEBlock");
                                                 if (ss1 != null)
                                                 {
@@ -934,10 +932,9 @@ namespace WindowsFormsApplication1
                                                 pol.typ = "Tune";
                                                 pol.TestVal = Convert.ToDouble(rd1.GetAttribute("hodnota"));
                                                 pol.KalibVal = Convert.ToDouble(rd1.GetAttribute("max"));
-                                                // Both lines end with TNadrL and TNadrH holding
-                                                // adrL, so adr is parsed but has no lasting effect.
+                                                // adr is the high address, adrL the low one.
                                                 pol.TNadrH = pol.TNadrH = Convert.ToUInt16(rd1.GetAttribute("adr"), 16);
-                                                pol.TNadrL = pol.TNadrH = Convert.ToUInt16(rd1.GetAttribute("adrL"), 16);
+                                                pol.TNadrL = Convert.ToUInt16(rd1.GetAttribute("adrL"), 16);
                                                 pol.KTime_ms = Convert.ToInt16(rd1.GetAttribute("delayms"));
                                                 pol.Senss = 1;
                                                 pol.AbsErr = Convert.ToDouble(rd1.GetAttribute("AbsChyba"));
