@@ -15,7 +15,6 @@ namespace Rozhrani
 		private double frekvenceC=0;
 		private double napetiC=0;
 		private double proudC=0;
-		private double FreqenceC=0;
 		public bool ProudAC=false;
 		private string frRange;
 		private string sHodnota;
@@ -46,17 +45,17 @@ namespace Rozhrani
 		/// proudC is held in amperes; this returns milliamperes.
 		/// </summary>
 		public double GetI(){return proudC * 1000;}
-		private string r;
+		private string onOff;
 		public string OnOff
 		{
-			get{ return r;}
-			private set { r = value; }
+			get{ return onOff;}
+			private set { onOff = value; }
 		}
-		private bool s;
+		private bool hiVolt;
 		public bool HiVolt
 		{
-			get{ return s;}
-			set { s = value; }
+			get{ return hiVolt;}
+			set { hiVolt = value; }
 		}
 
 		public void SetPortName(string ss)
@@ -133,7 +132,7 @@ namespace Rozhrani
 
 		public void Reset()
 		{
-			FreqenceC = 0;
+			frekvenceC = 0;
 			proudC = 0;
 			napetiC = 0;
 			ProudAC = false;
@@ -143,13 +142,13 @@ namespace Rozhrani
 		}
 
 		/// <summary>
-		/// The setter stores the value in FreqenceC, which the getter reads.
+		/// The setter stores the value in frekvenceC, which the getter reads.
 		/// </summary>
 		public double Frekvence
 		{
 			get
 			{
-				return FreqenceC;
+				return frekvenceC;
 			}
 			set
 			{
@@ -198,7 +197,7 @@ namespace Rozhrani
 					Send(sHodnota + frRange + "O");
 				else
 					Send(sHodnota + frRange + "S");
-				FreqenceC = value;
+				frekvenceC = value;
 			}
 		}
 
@@ -450,7 +449,7 @@ namespace Rozhrani
 		}
 		public double GetFr()
 		{
-			if (ProudAC) return FreqenceC;
+			if (ProudAC) return frekvenceC;
 			else return -1;
 		}
 		/// <summary>
@@ -468,7 +467,7 @@ namespace Rozhrani
 				else
 						if (hodnota == 400 && synchro) SynchroOn = true;
 			}
-			if (FreqenceC != hodnota)
+			if (frekvenceC != hodnota)
 			{
 				ProudAC = false;
 				if (hodnota != 0) ProudAC = true;

@@ -169,58 +169,58 @@ namespace nmspASCII
         public static string vystupTyp;
         public static string typPrevodniku;
 
-        private static double o;
+        private static double maxVystupIcislo;
         public static double MaxVystupIcislo
         {
             get
             {
-                return Konstanty.o;
+                return Konstanty.maxVystupIcislo;
             }
 
             set
             {
-                Konstanty.o = value;
+                Konstanty.maxVystupIcislo = value;
             }
         }
-        private static string p;
+        private static string maxVystupIstring;
         public static string MaxVystupIstring
         {
             get
             {
-                return Konstanty.p;
+                return Konstanty.maxVystupIstring;
             }
 
             set
             {
-                Konstanty.p = value;
+                Konstanty.maxVystupIstring = value;
             }
         }
 
 
-        private static double q;
+        private static double maxVystupUcislo;
         public static double MaxVystupUcislo
         {
             get
             {
-                return Konstanty.q;
+                return Konstanty.maxVystupUcislo;
             }
 
             set
             {
-                Konstanty.q = value;
+                Konstanty.maxVystupUcislo = value;
             }
         }
-        private static string r;
+        private static string maxVystupUstring;
         public static string MaxVystupUstring
         {
             get
             {
-                return Konstanty.r;
+                return Konstanty.maxVystupUstring;
             }
 
             set
             {                
-                Konstanty.r= value;
+                Konstanty.maxVystupUstring= value;
             }
         }
         public static bool zlom;

@@ -26,35 +26,35 @@ namespace nmspASCII
         /// </summary>
         public int adrBuff = 32;            //adresa v PIC kde se uloží všechny hodnoty z ADC
 
-        private bool f;
+        private bool portOK;
         public bool PortOK
         {
-            get { return f; }
-            set { f = value; }
+            get { return portOK; }
+            set { portOK = value; }
         }
-        private double g;
+        private double ud;
         public double Ud
         {
-            get { return g; }
-            set { g = value; }
+            get { return ud; }
+            set { ud = value; }
         }
-        private double h;
+        private double id;
         public double Id
         {
-            get { return h; }
-            set { h = value; }
+            get { return id; }
+            set { id = value; }
         }
-        private double i;
+        private double pd;
         public double Pd
         {
-            get { return i; }
-            set { i = value; }
+            get { return pd; }
+            set { pd = value; }
         }
-        private string j;
+        private string portHl;
         public string PortHl
         {
-            get { return j; }
-            set { j = value; }
+            get { return portHl; }
+            set { portHl = value; }
         }
         public struct Kal_kq
         {
@@ -91,17 +91,17 @@ namespace nmspASCII
         private string[] uu = new String[30];
         private string[] ii = new String[30];
         private string[] pp = new String[30];
-        private int l;
+        private int filtrRad;
         public int FiltrRad
         {
-            get { return l; }
-            set { l= value; }
+            get { return filtrRad; }
+            set { filtrRad = value; }
         }
-        private bool n;
+        private bool sixFiltr;
         public bool bSixFiltr
         {
-            get { return n; }
-            set { n = value; }
+            get { return sixFiltr; }
+            set { sixFiltr = value; }
         }
         public ASCIIp Protokol = new ASCIIp();
         public double[] ZmerUI = new double[2];
