@@ -13,9 +13,6 @@ namespace FceC {
         public void NOP(double durationSeconds) {
             System.TimeSpan duration = System.TimeSpan.FromSeconds(durationSeconds);
 
-            TimeSpan d = new TimeSpan();
-            d = d.Add(duration);
-
             DateTime t1 = DateTime.Now;
             DateTime t2 = t1 + duration;
 

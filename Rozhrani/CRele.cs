@@ -85,7 +85,7 @@ namespace Rozhrani
 
             if (!RelePort.Stav)
             RelePort.Start();
-            string odp = RelePort.Odpoved("A" + ss);
+            RelePort.Odpoved("A" + ss);
 
         }
 
@@ -95,7 +95,7 @@ namespace Rozhrani
             ss= ReleKomb(ss);
             if (!RelePort.Stav)
                 RelePort.Start();
-            string odp = RelePort.Odpoved("A" + ss);
+            RelePort.Odpoved("A" + ss);
 
         }
 

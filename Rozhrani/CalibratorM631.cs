@@ -141,9 +141,8 @@ namespace Rozhrani
           
         }
 
-        public void Nastav(double sh, string sTyp)
+        public void Nastav(double h, string sTyp)
         {
-            double h = Convert.ToDouble(sh);
             // ZRES is sent only when the output type changes. AktualOut starts as null, so the
             // first call always checks it. Pt1000 is tested before Pt100 because "Pt1000" also
             // contains "Pt100". Types that contain neither leave ZRES as it was.

@@ -162,7 +162,7 @@ namespace Rozhrani
 
         public double UstalenaHodnota()
         {
-            double mil = ZmerVystup();
+            ZmerVystup();
 
             return UstalenaHodnotaThread();
         }

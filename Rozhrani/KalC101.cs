@@ -516,8 +516,7 @@ namespace Rozhrani
 			{
 				Send("S C");
 				calp._port.WriteLine("\u0002"+"C"+ "\u0003");
-				int ii= calp._port.BytesToRead;
-				String ss=calp._port.ReadLine();
+				calp._port.ReadLine();
 				System.Threading.Thread.Sleep(100);
 			}
 			catch(System.TimeoutException)

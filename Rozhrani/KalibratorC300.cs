@@ -324,17 +324,14 @@ namespace Rozhrani
         // Získání hodnoty U ze zdroje C300
         public double GetU()
         {
-            return (double)napetiC;
+            return napetiC;
         }
 
         // Získání hodnoty I ze zdroje C300
         public double GetI()
         {
             // proudC is kept in amperes; this returns milliamperes, so 0.02 A gives 20.
-            double proud2 = 1;
-
-            proud2 = 1000;   // mA
-            return (proudC * proud2);
+            return (proudC * 1000);
         }
         public void Send(string data)
         {
@@ -927,7 +924,7 @@ namespace Rozhrani
                         throw new Exception("break");
                     avg = avg + kalib.ZmerVystup();
                 }
-                return avg = avg / 2;
+                return avg / 2;
             }
             catch
             {

@@ -209,7 +209,7 @@ namespace Rozhrani
 
         public bool SetIO(byte IO)
         {
-            byte IOCH = (byte)(Aktual_IOCH);
+            byte IOCH = Aktual_IOCH;
             // The requested IO bit is XORed onto Aktual_IOCH, which RdKalIni sets to 0 or 1. With
             // Aktual_IOCH 1, passing 1 yields 0.
             IOCH ^= IO;
@@ -235,7 +235,7 @@ namespace Rozhrani
 
         public double UstalenaHodnota()
         {
-            float valr = ZmerVystup();
+            ZmerVystup();
             UstalenaHodnotaThread();
             return ZmerVystup();
         }
@@ -458,8 +458,8 @@ namespace Rozhrani
                 valr += odpoved[3] << 16;
                 valr += odpoved[4] << 8;
                 valr += odpoved[5];
-                float outp = ((float)valr) / (float)konstanta_in;
-                return (float)(outp);
+                float outp = valr / konstanta_in;
+                return outp;
             }
             catch
             {
@@ -486,7 +486,7 @@ namespace Rozhrani
             valr += odpoved[3] << 16;
             valr += odpoved[4] << 8;
             valr += odpoved[5];
-            return ((float)valr) / (float)konstanta_out;
+            return valr / konstanta_out;
         }
 
         public float GetRj()
@@ -497,7 +497,7 @@ namespace Rozhrani
             valr += odpoved[4] << 8;
             valr += odpoved[5];
             // The cold-junction reading is in hundredths, so a raw 2350 becomes 23.5.
-            return (((float)valr) / 100);
+            return (valr / 100);
         }
         public void ZapisHodnotu(double val)
         {
@@ -524,7 +524,7 @@ namespace Rozhrani
             outb[4] = (byte)(((int)val) >> 8 & 255);
             outb[5] = (byte)(((int)val) & 255);
             _port.SendB(outb);
-            string sval = _port.Prijmi();
+            _port.Prijmi();
             dmKalHodnota = val;
         }
         public string RetOutByMask(int ssww)
@@ -812,7 +812,6 @@ namespace Rozhrani
                 }
                 if (ss.Contains("Tc"))
                 {
-                    outputn = ss;
                     outputn = ss.Remove(4) + " [°C]";
                 }
 
@@ -893,15 +892,9 @@ namespace Rozhrani
             try
             {
                 byte[] odp = _port.ReadB(new byte[] { Adresa, 0x30, 0, 0, 0, 0 });
-               VystupNastaveni js = new VystupNastaveni();
-
-                js.CodeHigh = odp[2];
-                js.CodeMid = odp[3];
-                js.CodeLow = odp[4];
-                js.CodeLowest = odp[5];
                 // The serial number is formed from reply bytes 2 and 3 as a 16-bit value. It
                 // controls RetConstCal and which XML file FillOutputs loads.
-                SerNumKal = js.CodeHigh * 256 + js.CodeMid;
+                SerNumKal = odp[2] * 256 + odp[3];
             }
             catch
             {

@@ -419,7 +419,6 @@ namespace Rozhrani
 			}
 			for (int n = 0; n < radky.Count; n++)
 			{
-				String bbb=radky[n];
 				table[n] = GtNum(radky[n], 1);
 			}
 			//на случай деления

@@ -933,7 +933,7 @@ namespace WindowsFormsApplication1
                                                 pol.TestVal = Convert.ToDouble(rd1.GetAttribute("hodnota"));
                                                 pol.KalibVal = Convert.ToDouble(rd1.GetAttribute("max"));
                                                 // adr is the high address, adrL the low one.
-                                                pol.TNadrH = pol.TNadrH = Convert.ToUInt16(rd1.GetAttribute("adr"), 16);
+                                                pol.TNadrH = Convert.ToUInt16(rd1.GetAttribute("adr"), 16);
                                                 pol.TNadrL = Convert.ToUInt16(rd1.GetAttribute("adrL"), 16);
                                                 pol.KTime_ms = Convert.ToInt16(rd1.GetAttribute("delayms"));
                                                 pol.Senss = 1;

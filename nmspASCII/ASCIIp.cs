@@ -141,8 +141,7 @@ namespace nmspASCII
             // Modbus RTU CRC-16, starting at 0xFFFF with reflected polynomial 0xA001. It covers
             // all but the last two bytes, which are the CRC slots. CRC[0] is the low byte and is
             // sent first. 01 03 00 00 00 01 gives 84 0A.
-            ushort CRCFull = (ushort)0xFFFF;
-            byte CRCHigh = 0xFF, CRCLow    = 0xFF; 
+            ushort CRCFull = 0xFFFF;
             char CRCLSB;
             for (int i = 0; i < (message.Length) - 2; i++)
             {
@@ -157,8 +156,8 @@ namespace nmspASCII
                         CRCFull = (ushort)(CRCFull ^ 0xA001);
                 }
             }
-            CRC[1] = CRCHigh = (byte)((CRCFull >> 8) & 0xFF);
-            CRC[0] = CRCLow  = (byte)(CRCFull & 0xFF);
+            CRC[1] = (byte)((CRCFull >> 8) & 0xFF);
+            CRC[0] = (byte)(CRCFull & 0xFF);
           }
 
         private void BuildMessage(byte address, byte type, ushort start, ushort registers, ref byte[] message)
@@ -278,7 +277,6 @@ namespace nmspASCII
         {
             int a;
             byte[] response;
-            ushort[] values;
             try
             {
              if (SPort._port.IsOpen)
@@ -357,7 +355,6 @@ namespace nmspASCII
         {
             int a;
             byte[] response;
-            ushort[] values;
 
             try
             {
@@ -440,7 +437,6 @@ namespace nmspASCII
         /// </summary>
         public bool SendFc3(byte address, ushort start, ushort registers, out ushort[] values)
         {
-            int a;
             byte[] response;
 
             if (SPort._port.IsOpen)
@@ -593,7 +589,6 @@ namespace nmspASCII
         {
          
             ushort start, data;
-            int mlts = DateTime.Now.Millisecond;
             try { 
                 // ss ends in three hex register digits and four hex data digits, so TZA002D0125
                 // gives register 0x02D and data 0x0125. Shorter or non-hex input returns "err
@@ -606,7 +601,6 @@ namespace nmspASCII
            
             
             byte[] response;
-            ushort aa;
             
             if (SPort._port.IsOpen)
             {
@@ -618,8 +612,7 @@ namespace nmspASCII
                 message[4] = (byte) ((data & 0xff00) >> 8);
                 message[5] = (byte)(data & 0xff);
 
-                ushort start1 = 0;
-                start1 += start;
+                ushort start1 = start;
 
                 // The register is sent with 0x1000 added, matching the read offset in RdEE, so
                 // 0x02D goes out as 0x102D.
@@ -636,8 +629,6 @@ namespace nmspASCII
                 {
                     SPort._port.Write(message, 0, message.Length);
                     a = GetResponse( out response, 8);
-                    int mlts1 =  DateTime.Now.Millisecond;
-                    mlts1-=mlts;
                     // A reply with another function code returns -1 with Error plus the byte at
                     // index 2, the exception code for an exception reply, in modbusStatus, without
                     // a CRC check.
@@ -684,7 +675,6 @@ namespace nmspASCII
             if (SRqs.Contains("TZA00")) oldAdr = SRqs.Substring(SRqs.Length - 4, 4);
             if (SRqs.Contains("TEA00")) oldAdr = SRqs.Substring(SRqs.Length - 4, 4);
             string DenMes;
-            DenMes = SRqs.Substring(0, 7);
             switch (SRqs.Substring(0, 7))
             {
                 case "TMA0030": //StatusPrevodnik?
@@ -776,7 +766,6 @@ namespace nmspASCII
                         
 
                     case 'R':
-                        ss = "";
                         // Function 8, subfunction 1 with data FF00, the same frame SendReset
                         // builds for RTU.
                         ss = string.Format("{0:x2}", address) + "080001FF00"; break;
@@ -825,7 +814,6 @@ namespace nmspASCII
             if (pMB)
             {
               byte[] mbyt = new byte[6];
-              string stt;
               int indx = 3;
               mbyt[0] = address;
               // TOA commands go out as function 0x43, with the hex pairs after index 3 as payload
@@ -837,7 +825,6 @@ namespace nmspASCII
                     {
                         for (int i = 2; i < 8; i++)
                         {
-                            stt = ss.Substring(indx, 2);
                             mbyt[i] = Convert.ToByte(ss.Substring(indx, 2), 16);
                             indx += 2;
                         }
@@ -1036,9 +1023,9 @@ namespace nmspASCII
 
         public string WrEE(uint adr, ushort data)
         {
-            string adrss = Convert.ToString((long)adr, 16);
+            string adrss = Convert.ToString(adr, 16);
             adrss= adrss.PadLeft(4, '0'); adrss = adrss.ToUpper();
-            string komand = WrMsgs("TZA" + adrss, (ushort)data);
+            string komand = WrMsgs("TZA" + adrss, data);
             
             // With KSum the reply ends in two checksum characters, which are cut off.
             if (KSum)
@@ -1120,7 +1107,7 @@ namespace nmspASCII
                     return dd;
                 }
 
-                sCmd = Convert.ToString((long)adrs, 16).PadLeft(4, '0').ToUpper();
+                sCmd = Convert.ToString(adrs, 16).PadLeft(4, '0').ToUpper();
                 try
                 {
                     ss = SendCommand("TMA" + sCmd);
@@ -1310,7 +1297,7 @@ namespace nmspASCII
             data <<= 8;
             dd=(ushort)RdEE(adr);
             dd &= 0xff;
-            dd +=(ushort) data;
+            dd += data;
             return WrEE(adr, dd);
         }
 
@@ -1392,9 +1379,8 @@ namespace nmspASCII
                     byte[] response;
                     int a;
                     message[0] = address;
-                    // mmassage is the same array as message, so BldMsg writes the CRC in place.
-                    byte[] mmassage = message;
-                    BldMsg(address, ref mmassage);
+                    // BldMsg writes the CRC into message in place.
+                    BldMsg(address, ref message);
                     a = 0;
                     // The reset reply gets 300 ms, and the timeout goes back to 50 ms on every
                     // exit from the try.
@@ -1402,8 +1388,8 @@ namespace nmspASCII
 
                     try
                     {
-                        MBComm = BitConverter.ToString(mmassage); MBComm = MBComm.Replace('-', ' ');
-                        SPort._port.Write(mmassage, 0, mmassage.Length);
+                        MBComm = BitConverter.ToString(message); MBComm = MBComm.Replace('-', ' ');
+                        SPort._port.Write(message, 0, message.Length);
                         a = GetResponse(out response, 8);
                         SPort._port.ReadTimeout = 50;
                     }
@@ -1597,7 +1583,7 @@ namespace nmspASCII
 
                 if (response[1] == 0xe7)
                 {
-                    values[0] = (ushort)((response[2]));
+                    values[0] = response[2];
                     shdata = values;
                     return true;
                 }
@@ -1649,13 +1635,13 @@ namespace nmspASCII
             // pZd devices get two fixed writes, and the second reply is returned.
             if (pZd)
             {
-                string s = SendCommand("MZ01F0E293");
+                SendCommand("MZ01F0E293");
                 return SendCommand("MZ01F28A3B");
             }
             else
             {
                 ushort[] vals;
-                int timeou = 0; string s;
+                int timeout; string s;
                 byte[] ss;
                 
                if (pMB)
@@ -1686,7 +1672,7 @@ namespace nmspASCII
                 }
                 // The caller's timeout is saved, the unlock reply is read with 50 ms, then the
                 // timeout is restored.
-                timeou = SPort._port.ReadTimeout;
+                timeout = SPort._port.ReadTimeout;
                 SPort._port.ReadTimeout = 50;
                 SPort._port.DiscardInBuffer();
                 if(KSum)
@@ -1704,7 +1690,7 @@ namespace nmspASCII
                     SPort._port.Write(ss, 0, 6);
                 }
                 s = SPort._port.ReadLine();
-                SPort._port.ReadTimeout = timeou;
+                SPort._port.ReadTimeout = timeout;
                 return s;
             }
         }
@@ -1909,7 +1895,6 @@ namespace nmspASCII
         {
 
             int i;
-            int[] ard = new int[5];
             kk = 1;
             short sdata;
             int tst = 0;
@@ -1930,7 +1915,6 @@ namespace nmspASCII
             }
 
             int ok = 0;
-            int ss = 0;
             for (i = 1;i< 10;i++)
             {
                 // Tries integer rates from 979200 / 49 = 19983 down to 979200 / 57 = 17178,
@@ -1955,7 +1939,6 @@ namespace nmspASCII
                     {
                         break;
                     }
-                    ss += SPort._port.BaudRate;
                     #endregion
 
                 }
@@ -2179,17 +2162,17 @@ namespace nmspASCII
             if (pMB)
             {
                 ushort[] bb;
-                ushort address;
+                ushort start;
                 // The digit at index 3 selects the register: TFA1 reads 0x66, TFA2 reads 0x67.
                 int adrr = ss[3] - 49;
-                address = (ushort)(adrr + 0x66);
+                start = (ushort)(adrr + 0x66);
                 if (ss.Contains("TFA") || ss.Contains("TUA") || ss.Contains("TFB"))
                 {
                     byte ss1 = this.address;
                     // TFB targets the next device address, and the original is restored before the
                     // result is used.
                     if (ss[2] == 'B') { this.address++; }  //TC
-                    bb = RdRAMEE(3, address, 1);
+                    bb = RdRAMEE(3, start, 1);
                     this.address = ss1;
                     s = Convert.ToString(bb[0], 16).PadLeft(4, '0') + Convert.ToString(bb[1], 16).PadLeft(4, '0');
                     float tt = ConvertHexToFloat(s.Substring(s.Length - 8, 8));
@@ -2209,7 +2192,6 @@ namespace nmspASCII
             // In Modbus ASCII mode every request goes to SendMB_ASC, ODBLOK included.
             if (pMB_A)
             {
-                tmps = "";
                 return SendMB_ASC(ss);
             }
             if (ss.Contains("ODBLOK")) return PovolitKalibraci();
@@ -2217,9 +2199,7 @@ namespace nmspASCII
             if (ss == "RdStavRele")
             {
                 ushort[] vals;
-                ushort kucik;
                 vals = SendFc1(0x18, 4);
-                kucik = vals[0];
                 return Convert.ToString(vals[0], 16).PadLeft(4, '0').ToUpper();
             }
             if (ss == "ST. KONEC")
@@ -2305,7 +2285,7 @@ namespace nmspASCII
                     values = RdRAMEE(3, (ushort)(300 + i3 * 2), 2);
                     int ss1 = (values[0] << 16) + values[1];
                     string is2 = Convert.ToString(ss1, 16);
-                    float rez = ConvertHexToFloat(is2.ToString());
+                    float rez = ConvertHexToFloat(is2);
                     return Convert.ToString(values[0], 16) + Convert.ToString(values[1], 16) + "; " + rez;
 
                 case 'a':

@@ -169,7 +169,7 @@ namespace nmspASCII
             }
             // data is an int divided by the double pocet, so the result keeps its fraction. pocet
             // 0 gives NaN or infinity here, not an exception.
-            vys = (double)(data / pocet);
+            vys = data / pocet;
             return Math.Round(vys, 5);
         }
         /// <summary>
@@ -274,7 +274,7 @@ namespace nmspASCII
                 string po = CtiAde(adeCislo, adres);
                 data += Convert.ToInt32(po, 16);
             }
-            vys = (double)(data / pocet);
+            vys = data / pocet;
             return Math.Round(vys, 5);
         }
         /// <summary>
@@ -293,7 +293,7 @@ namespace nmspASCII
                 data += Convert.ToInt16(po, 16);
                 Rf.Cekej(20);
             }
-            double vys = (double)(data / pocet);
+            double vys = data / pocet;
             return Math.Round(vys, 5);
         }
 
@@ -329,7 +329,7 @@ namespace nmspASCII
                 data += Convert.ToInt32(po, 16); //Nutno  INT Protože može být -
                 Rf.Cekej(10);
             }
-            double vys = (double)(data / pocet);
+            double vys = data / pocet;
             return Math.Round(vys, 5);
         }
 
@@ -802,19 +802,16 @@ namespace nmspASCII
         #region Výpočty pro kalibraci
         /// <summary>
         /// Classifies the input range into exactly one mode flag in KonstantyDc from the sign and
-        /// order of the ends, with abs taking priority. The span in nap is computed but not
-        /// returned. When both ends are equal and nonzero, no branch matches and the flags stay as
-        /// they were.
+        /// order of the ends, with abs taking priority. When both ends are equal and nonzero, no
+        /// branch matches and the flags stay as they were.
         /// </summary>
         public void VypVstupGain(double vstupHi, double vstupLo)
         {
-            double nap = 0;
             double mini = vstupLo;
             double maxi = vstupHi;
             //uni převodník bipol a abs
             if (KonstantyDc.AbsVstup)
             {
-                nap = maxi;
                 KonstantyDc.SymVstup = false;
                 KonstantyDc.KladVstup = false;
                 KonstantyDc.ZapVstup = false;
@@ -826,7 +823,6 @@ namespace nmspASCII
                 //klad --> 0 --> klad
                 if (mini >= 0 && maxi > mini)
                 {
-                    nap = maxi - mini;
                     KonstantyDc.SymVstup = false;
                     KonstantyDc.KladVstup = true;
                     KonstantyDc.ZapVstup = false;
@@ -836,7 +832,6 @@ namespace nmspASCII
                 //zap --> 0 --> klad
                 else if (mini < maxi && maxi <= 0)
                 {
-                    nap = Math.Abs(vstupLo) + Math.Abs(vstupHi);
                     KonstantyDc.SymVstup = false;
                     KonstantyDc.KladVstup = false;
                     KonstantyDc.ZapVstup = true;
@@ -846,7 +841,6 @@ namespace nmspASCII
                 //klad --> 0 --> zap
                 else if (mini > maxi && maxi >= 0)
                 {
-                    nap = mini - maxi;
                     KonstantyDc.SymVstup = false;
                     KonstantyDc.KladVstup = false;
                     KonstantyDc.ZapVstup = false;
@@ -856,7 +850,6 @@ namespace nmspASCII
                 // zap --> 0 --> zap
                 else if (mini <= 0 && maxi < mini)
                 {
-                    nap = Math.Abs(vstupLo) + Math.Abs(vstupHi);
                     KonstantyDc.SymVstup = false;
                     KonstantyDc.KladVstup = false;
                     KonstantyDc.ZapVstup = false;
@@ -866,7 +859,6 @@ namespace nmspASCII
                 //klad --> 0 --> -zap
                 else if ((mini < 0 && maxi > 0) || (mini > 0 && maxi < 0))
                 {
-                    nap = Math.Abs(vstupLo) + Math.Abs(vstupHi);
                     KonstantyDc.SymVstup = true;
                     KonstantyDc.KladVstup = false;
                     KonstantyDc.ZapVstup = false;
@@ -882,12 +874,10 @@ namespace nmspASCII
         /// </summary>
         public void VypocetVystup(double vystupHi, double vystupLo)
         {
-            double nap = 0;
             double mini = vystupLo;
             double maxi = vystupHi;
             if ((mini < 0 && maxi > 0) || (mini > 0 && maxi < 0))
             {
-                nap = Math.Abs(vystupLo) + Math.Abs(vystupHi);
                 KonstantyDc.SymVystup = true;
                 KonstantyDc.KladVystup = false;
                 KonstantyDc.ZapVystup = false;
@@ -897,7 +887,6 @@ namespace nmspASCII
             //klad --> 0 --> klad
             else if (mini >= 0 && maxi > mini)
             {
-                nap = maxi - mini;
                 KonstantyDc.SymVystup = false;
                 KonstantyDc.KladVystup = true;
                 KonstantyDc.ZapVystup = false;
@@ -907,7 +896,6 @@ namespace nmspASCII
             //zap --> 0 --> klad
             else if (mini < maxi && maxi <= 0)
             {
-                nap = Math.Abs(vystupLo) + Math.Abs(vystupHi);
                 KonstantyDc.SymVystup = false;
                 KonstantyDc.KladVystup = false;
                 KonstantyDc.ZapVystup = true;
@@ -917,7 +905,6 @@ namespace nmspASCII
             //klad --> 0 --> zap
             else if (mini > maxi && maxi >= 0)
             {
-                nap = mini - maxi;
                 KonstantyDc.SymVystup = false;
                 KonstantyDc.KladVystup = false;
                 KonstantyDc.ZapVystup = false;
@@ -927,7 +914,6 @@ namespace nmspASCII
             // zap --> 0 --> zap
             else if (mini <= 0 && maxi < mini)
             {
-                nap = Math.Abs(vystupLo) + Math.Abs(vystupHi);
                 KonstantyDc.SymVystup = false;
                 KonstantyDc.KladVystup = false;
                 KonstantyDc.ZapVystup = false;
