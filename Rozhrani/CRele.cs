@@ -37,7 +37,7 @@ namespace Rozhrani
                  if (!RelePort._port.IsOpen) RelePort._port.Open();
                 string ss = "A00";
                 ss = RelePort.Odpoved(ss);
-                if (ss !="-1") PortOK = true;
+                if (ss != Port.read_timeout) PortOK = true;
 
                 Active = true;
             }

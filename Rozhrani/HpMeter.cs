@@ -236,7 +236,7 @@ namespace Rozhrani
 
                         }
                         sErr = hpp.Prijmi();
-                        if (sErr != "-1") { break; }
+                        if (sErr != Port.read_timeout) { break; }
 
                     }
                     string[] ss = sErr.Split(',');

@@ -134,19 +134,19 @@ namespace nmspASCII
             Pd = Id = Ud = 0;
             for (i = 0; i < 30; i++)
             {
-                po = Protokol.SendCommand("r1021C");
+                po = Protokol.SendCommand("r1" + Konstanty.adrUrms);
                 // Thirty fixed reads of each of three registers. Every reply must be valid hex, or
                 // Convert throws and Ud, Id and Pd are left partly summed.
                 Ud += Convert.ToInt64(po, 16);
             }
             for (i = 0; i < 30; i++)
             {
-                po = Protokol.SendCommand("r1021A");
+                po = Protokol.SendCommand("r1" + Konstanty.adrIrms);
                 Id += Convert.ToInt64(po, 16);
             }
             for (i = 0; i < 30; i++)
             {
-                po = Protokol.SendCommand("r10212");
+                po = Protokol.SendCommand("r1" + Konstanty.adrWatt);
                 Pd += Convert.ToInt64(po, 16);
             }
             Ud = Ud / 30;
