@@ -44,9 +44,9 @@ namespace Rozhrani
 					_port.Write(command,o,1);
 					ans[o]=(byte)_port.ReadByte();
 				}
-				byte[] foo=new byte[1];
-				foo[0]=cr;
-				_port.Write(foo,0,1);
+				byte[] crBajt=new byte[1];
+				crBajt[0]=cr;
+				_port.Write(crBajt,0,1);
 				cr=(byte)_port.ReadByte();
 				if(cr!=ComputeInChecksum(ans))
 				{
@@ -73,9 +73,9 @@ namespace Rozhrani
 					_port.Write(command,o,1);
 					ans[o]=(byte)_port.ReadByte();
 				}
-				byte[] foo=new byte[1];
-				foo[0]=cr;
-				_port.Write(foo,0,1);
+				byte[] crBajt=new byte[1];
+				crBajt[0]=cr;
+				_port.Write(crBajt,0,1);
 				cr=(byte)_port.ReadByte();
 				if(cr!=ComputeInChecksum(ans))
 				{

@@ -306,8 +306,8 @@ namespace Rozhrani
             foreach (var ii in Vystupy)
                 if (ii.Kind == typ)
                 {
-                    // If VystupNastaveni is a class, jj is the same object as the list entry, and
-                    // the ext change persists in Vystupy.
+                    // VystupNastaveni is a struct, so jj is a copy and the ext change stays out of
+                    // Vystupy.
                     VystupNastaveni jj = ii;
 
                     if (!typ.Contains("II"))

@@ -213,16 +213,16 @@ namespace nmspASCII
         /// <param name="Lo"></param>
         static public int SpojToInt32(string Hi, string Lo)
         {
-            int pole;
+            int slovo;
             // Hi must come first, because it forms the upper digits. Example: "0001" + "0000"
             // gives 65536.
             string B = (Hi) + (Lo);
 
             // Up to eight hex digits are accepted, and eight digits with the top bit set come back
             // negative: "FFFF" + "FFFF" gives -1. Longer strings throw OverflowException.
-            pole = Convert.ToInt32(B, 16);
+            slovo = Convert.ToInt32(B, 16);
 
-            return pole;
+            return slovo;
         }
         /// <summary>
         /// Převede floatové číslo na hexadecimální byte (převod doublu na hex)
