@@ -749,7 +749,7 @@ namespace Rozhrani
         }
     }
     /// <summary>
-    /// Tøída pro stahování hodoty kalibratoru a vypínání a zapínání Kalibratoru
+    /// Třída pro stahování hodoty kalibratoru a vypínání a zapínání Kalibratoru
     /// </summary>
     public class FceKalRele
     {
@@ -757,13 +757,13 @@ namespace Rozhrani
         public double KalMin;
         public double InMax;
         public double InMin = 0;
-        public double AbsErrI = 2.2;					//V pøibìhu mìøení se provádì mìøení na vstupu jakmiky a soustavnì je porovnávána tato hodnota
+        public double AbsErrI = 2.2;					//V přiběhu měření se provádě měření na vstupu jakmiky a soustavně je porovnávána tato hodnota
         // pokud se hodnota pohybuje v rozmezí +-2.2 mA jedná se o ustálenou hodnotu a erroer nenastává
         public double AbsErrU = 1;
         private int varwait = 1000;
         private Port RPort = new Port();
         private Kalibrator_uC kalib;
-        private int dTime = 500;					//Kolik má ustálit hodnota pøi mìøení na vstupu jakmiky 
+        private int dTime = 500;					//Kolik má ustálit hodnota při měření na vstupu jakmiky 
         private Rozhrfce Rf = new Rozhrfce();
         /// <summary>
         /// Konstruktor
@@ -776,10 +776,10 @@ namespace Rozhrani
             kalib = kal;
         }
         /// <summary>
-        /// Pøevede oznaèení zapojení zdroje na pøíkaz pro relé.
+        /// Převede označení zapojení zdroje na příkaz pro relé.
         /// </summary>
-        /// <param name="CC">Oznaèení zapojení</param>		
-        /// <returns>Pøíkaz(string) pro relé</returns>	
+        /// <param name="CC">Označení zapojení</param>		
+        /// <returns>Příkaz(string) pro relé</returns>	
         public String ReleGetCmd(String CC)
         {
             switch (CC)
@@ -851,7 +851,7 @@ namespace Rozhrani
                 varwait = 200;
                 // Each retry loosens the tolerance: 0.1, then 0.2 after 4 retries, 0.4 after 7,
                 // 0.9 after 10; after 12 retries, about 1 s of 80 ms polls, it reports failure.
-                while (Math.Abs(first - eqval) > err)              //Dokeï absolutní rozdíl hodnot na kalibratoru a jakmiku nepøekroèí hodnotu [err] mìøí.
+                while (Math.Abs(first - eqval) > err)              //Dokeď absolutní rozdíl hodnot na kalibratoru a jakmiku nepřekročí hodnotu [err] měří.
                 {
                     System.Threading.Thread.Sleep(80);
                     first = kalib.ZmerVystup();
@@ -886,7 +886,7 @@ namespace Rozhrani
             double first = kalib.ZmerVystup();
             // A reading counts as steady when two readings 300 ms apart differ by less than
             // AbsErrI. After 15 failures, or on a user break, it throws.
-            for (int i = 0; i < 15; i++)			//Pokud se diference namìøení nezmenší pod AbsErrI, iterace vyskoèí a napíše výjimku.
+            for (int i = 0; i < 15; i++)			//Pokud se diference naměření nezmenší pod AbsErrI, iterace vyskočí a napíše výjimku.
             {
                 if (Rf.brejk)
                     throw new Exception();
@@ -904,9 +904,9 @@ namespace Rozhrani
         /// and dividing by 2 is correct. A false result of SetOutKal (the reading did not reach
         /// eqval) is ignored here; an error while setting the output throws.
         /// </summary>
-        private double RdKal3x(double val, int dTime)		//Prumer ze 2 namerenych hodnot, pokud se na kalibratoru nastavi poadovana velièina 
-        {													//a po ustaleni je hodnota na jakmiku pøijatelná funkce spoèítá prùmìr 
-            try												//ze dvou namìøeních hodnot na jakmiku
+        private double RdKal3x(double val, int dTime)		//Prumer ze 2 namerenych hodnot, pokud se na kalibratoru nastavi požadovana veličina 
+        {													//a po ustaleni je hodnota na jakmiku přijatelná funkce spočítá průměr 
+            try												//ze dvou naměřeních hodnot na jakmiku
             {
                 SetOutKal(val, Math.Abs(InMin), true);
                 if (Rf.brejk)
@@ -933,13 +933,13 @@ namespace Rozhrani
 
         }
         /// <summary>
-        /// Zmìøí hodnoty na maximu a minimu kalibrátoru a spoèítá offset a zesílení.
+        /// Změří hodnoty na maximu a minimu kalibrátoru a spočítá offset a zesílení.
         /// </summary>
         /// <param name="dOffset">Offset</param>
         /// <param name="dBoost">Zesílení</param>
-        /// <param name="dMax">Namìøená hodnota pro maximum</param>
-        /// <param name="dMin">Namìøená hodnota pro minimum</param>
-        /// <returns>logická hodnota Ano /Ne(TRUE/FALSE) zda se funkci podaøilo vrátit hodnoty</returns>
+        /// <param name="dMax">Naměřená hodnota pro maximum</param>
+        /// <param name="dMin">Naměřená hodnota pro minimum</param>
+        /// <returns>logická hodnota Ano /Ne(TRUE/FALSE) zda se funkci podařilo vrátit hodnoty</returns>
         public bool RdMeze(out double dOffset, out double dBoost, out double dMax, out double dMin)
         {
             try
@@ -958,7 +958,7 @@ namespace Rozhrani
                 // 12. When the half-difference exceeds 4 the pair becomes offset = min and gain =
                 // max - min, for example 4 and 16.
                 dOffset = (dMax - dMin) / 2;
-                dBoost = (dMax + dMin) / 2;				//Prùmer
+                dBoost = (dMax + dMin) / 2;				//Průmer
                 if (dOffset > 4)
                 {
                     dOffset = dMin;
